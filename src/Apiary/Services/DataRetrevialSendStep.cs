@@ -1,0 +1,23 @@
+namespace Apiary.Services
+{
+    /// <summary>
+    /// Steps of a data read and upload, reported to progress callbacks; DownloadingLog messages
+    /// carry a percentage.
+    /// </summary>
+    public enum DataRetrevialSendStep
+    {
+
+        BeforeStart,
+        GettingDeviceInfo,
+        ConnectingToDevice,
+        DownloadingLog,
+        CompletingLog,
+        ClearingFlash,
+        ClearingFlashComplete,
+        UploadingLastData,
+        UploadingBulkData,
+        DeviceCompleted,
+        CancellingProgress,
+        AllComplete
+    }
+}
