@@ -7,9 +7,7 @@ using Android.Content.Res;
 using Android.OS;
 using Android.Runtime;
 using Android.Views;
-using Android.Widget;
 using Apiary;
-using Apiary.Android;
 using Xamarin.Forms;
 using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
 
@@ -33,6 +31,7 @@ namespace Apiary
             global::Xamarin.Forms.Forms.Init(this, bundle);
 
             LoadApplication(new Apiary.App());
+            SetAppTheme();
 
             App.ScreenWidth = Resources.DisplayMetrics.WidthPixels;
             App.ScreenHeight = Resources.DisplayMetrics.HeightPixels;
@@ -114,6 +113,21 @@ namespace Apiary
             {
                 Android.Util.Log.Debug(errorLogTitle, "Was not able to restart application");
             }
+        }
+
+        /// <summary>
+        /// Hands a touch to the page on top (the last modal page, else the flyout's current page)
+        /// when that page listens for touches.
+        /// </summary>
+        public override bool DispatchTouchEvent(MotionEvent ev)
+        {
+            if (ev.Action == MotionEventActions.Down)
+            {
+                INavigation navigation = Xamarin.Forms.Application.Current.MainPage.Navigation;
+                Page top = navigation.ModalStack.Count > 0 ? navigation.ModalStack[navigation.ModalStack.Count - 1] : ((NavigationPage)((FlyoutPage)Xamarin.Forms.Application.Current.MainPage).Detail).CurrentPage;
+                (top as ITouchListener)?.TouchEvent();
+            }
+            return base.DispatchTouchEvent(ev);
         }
 
         void SetAppTheme()

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using Apiary.Services;
 using Apiary.Storage;
 using Apiary.ViewModels;
@@ -14,6 +15,11 @@ namespace Apiary.Pages
         /// view model instance.
         /// </summary>
         private ProgressViewModel _viewModel;
+
+        public ProgressPage(IEnumerable<NorvoLorBaseViewModel> devices, bool allowClearFlash, string deviceCommand)
+            : this(new ProgressViewModel(devices, allowClearFlash, deviceCommand))
+        {
+        }
 
         public ProgressPage(ProgressViewModel viewModel)
         {

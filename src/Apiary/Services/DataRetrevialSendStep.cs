@@ -11,6 +11,7 @@ namespace Apiary.Services
         GettingDeviceInfo,
         ConnectingToDevice,
         DownloadingLog,
+        DownloadingLogComplete,
         CompletingLog,
         ClearingFlash,
         ClearingFlashComplete,

@@ -1,5 +1,4 @@
 using System;
-using Apiary.BT;
 using Apiary.Models;
 using Xamarin.Essentials;
 using Xamarin.Forms;

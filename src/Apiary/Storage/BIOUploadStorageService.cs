@@ -5,7 +5,6 @@ using SQLite;
 using Apiary.Models;
 using Newtonsoft.Json;
 using System.Threading.Tasks;
-using Apiary.Views;
 using Apiary.Services;
 
 namespace Apiary.Storage

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using System.Threading;
-using Apiary.Views;
 using Apiary.Models;
 using Apiary.Services;
 using System.Timers;

@@ -325,6 +325,10 @@ namespace Apiary.ViewModels
                 {
                     return new Command(async () => await MockAdvertising());
                 }
+                else if (Label1 == "Wake CELL")
+                {
+                    return new Command(async () => await Application.Current.MainPage.Navigation.PushModalAsync(new CellWifiProgressPage(sortedSamplesToSendSingle)));
+                }
                 else
                 {
                     return new Command(async () => await GrabData());

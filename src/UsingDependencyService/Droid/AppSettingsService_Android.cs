@@ -6,6 +6,7 @@ using Android.Net;
 using Android.OS;
 using Apiary;
 using Xamarin.Forms;
+[assembly: Xamarin.Forms.Dependency(typeof(UsingDependencyService.Droid.AppSettingsService_Android))]
 namespace UsingDependencyService.Droid
 {
 	public class AppSettingsService_Android:IAppSettingsService

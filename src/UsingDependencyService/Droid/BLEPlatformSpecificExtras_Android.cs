@@ -7,6 +7,7 @@ using Plugin.BLE.Abstractions.Contracts;
 using Apiary;
 using System.Reflection;
 
+[assembly: Xamarin.Forms.Dependency(typeof(UsingDependencyService.Droid.BLEPlatformSpecificExtras_Android))]
 namespace UsingDependencyService.Droid
 {
 	public class BLEPlatformSpecificExtras_Android : IBLEPlatformSpecificExtras

@@ -1,6 +1,7 @@
 using Android.Content;
 using Apiary;
 using Xamarin.Forms;
+[assembly: Xamarin.Forms.Dependency(typeof(UsingDependencyService.Droid.ClipboardService_Android))]
 namespace UsingDependencyService.Droid
 {
 	public class ClipboardService_Android : IClipboardService

@@ -5,6 +5,7 @@ using Android.Net;
 using Android.OS;
 using Apiary;
 using Xamarin.Forms;
+[assembly: Xamarin.Forms.Dependency(typeof(UsingDependencyService.Droid.InternetConnectivityStatus_Droid))]
 namespace UsingDependencyService.Droid
 {
     public class InternetConnectivityStatus_Droid : IInternetConnectionStatus

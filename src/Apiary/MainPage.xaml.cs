@@ -1,0 +1,45 @@
+using System.Threading.Tasks;
+using Apiary.Pages;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace Apiary
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class MainPage : FlyoutPage
+    {
+        private NavigationPage _devicesPage;
+
+        public MainPage()
+        {
+            InitializeComponent();
+            _devicesPage = (NavigationPage)Detail;
+        }
+
+        private void OnDevicesClicked(object sender, System.EventArgs e)
+        {
+            Detail = _devicesPage;
+            IsPresented = false;
+        }
+
+        private void OnWhackAMiteClicked(object sender, System.EventArgs e)
+        {
+            Detail = new NavigationPage(new WhackAMitePage());
+            IsPresented = false;
+        }
+
+        /// <summary>
+        /// Closes every modal page and shows the device list again, refreshed.
+        /// </summary>
+        public async Task ReturnToMain()
+        {
+            while (Navigation.ModalStack.Count > 0)
+            {
+                await Navigation.PopModalAsync();
+            }
+            Detail = _devicesPage;
+            await _devicesPage.PopToRootAsync();
+            ((DeviceListPage)_devicesPage.RootPage).Refresh();
+        }
+    }
+}

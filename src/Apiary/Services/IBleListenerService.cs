@@ -1,0 +1,6 @@
+namespace Apiary.Services
+{
+    public interface IBleListenerService
+    {
+    }
+}
