@@ -20,6 +20,7 @@ namespace Apiary
         public App()
         {
             Resources = new Styles.LightTheme();
+            AppTheme = Theme.Light;
             BIOUsername = new SettingsStorageService().GetSettings().BIOUsername;
             MainPage = new MainPage();
         }

@@ -1,7 +1,6 @@
 // Stand-in for the Xamarin.Forms Android platform (Forms.Init, FormsAppCompatActivity) with no renderers.
 using System;
 using System.IO;
-using System.Net.Http;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
@@ -52,25 +51,6 @@ namespace Xamarin.Forms
             }
         }
 
-        /// <summary>
-        /// Animation frames every 16 ms on the UI thread while any animation runs.
-        /// </summary>
-        sealed class PhoneTicker : Ticker
-        {
-            private Timer _timer;
-
-            protected override void EnableTimer()
-            {
-                _timer = new Timer(state => Device.BeginInvokeOnMainThread(() => SendSignals()), null, 16, 16);
-            }
-
-            protected override void DisableTimer()
-            {
-                _timer?.Dispose();
-                _timer = null;
-            }
-        }
-
         sealed class PlatformServices : IPlatformServices
         {
             // The UI thread of the process that started Forms.
@@ -98,7 +78,7 @@ namespace Xamarin.Forms
 
             public Ticker CreateTicker()
             {
-                return new PhoneTicker();
+                throw new NotSupportedException("no animations");
             }
 
             public Assembly[] GetAssemblies()
@@ -116,20 +96,10 @@ namespace Xamarin.Forms
                 return GetHash(input);
             }
 
-            // Android's sizes for the named fonts.
+            // Android's default text size; the app names no other.
             public double GetNamedSize(NamedSize size, Type targetElementType, bool useOldSizes)
             {
-                switch (size)
-                {
-                    case NamedSize.Micro: return 10;
-                    case NamedSize.Medium: return 17;
-                    case NamedSize.Large: return 22;
-                    case NamedSize.Title: return 24;
-                    case NamedSize.Caption: return 12;
-                    case NamedSize.Header: return 96;
-                    case NamedSize.Subtitle: case NamedSize.Body: return 16;
-                    default: return 14;
-                }
+                return 14;
             }
 
             public Color GetNamedColor(string name)
@@ -139,7 +109,7 @@ namespace Xamarin.Forms
 
             public Task<Stream> GetStreamAsync(Uri uri, CancellationToken cancellationToken)
             {
-                return new HttpClient().GetStreamAsync(uri, cancellationToken);
+                throw new NotSupportedException();
             }
 
             public IIsolatedStorageFile GetUserStoreForApplication()
@@ -174,7 +144,7 @@ namespace Xamarin.Forms
             /// </summary>
             public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint)
             {
-                string text = (view as Label)?.Text ?? (view as Button)?.Text ?? (view as Entry)?.Text ?? "";
+                string text = (view as Label)?.Text ?? (view as Button)?.Text ?? "";
                 double fontSize = (view as Label)?.FontSize ?? (view as Button)?.FontSize ?? 14;
                 double width = Math.Max(1, text.Length) * fontSize * 0.55;
                 double lines = double.IsInfinity(widthConstraint) || width <= widthConstraint ? 1 : Math.Ceiling(width / widthConstraint);

@@ -90,12 +90,19 @@ namespace Android.Testing
             get { return (SynchronizationContext.Current as AppProcess)?.Dead == true; }
         }
 
+        public const string Options = "--night --location-granted --coarse-location-granted --offline --bluetooth-off";
+
         /// <summary>
-        /// A fresh phone (options: --night, --location-granted, --offline, --bluetooth-off) that
-        /// starts activityType as the launcher would; returns once its OnCreate has run.
+        /// A fresh phone (see Options; --location-granted grants fine location) that starts
+        /// activityType as the launcher would; returns once its OnCreate has run.
         /// </summary>
         public static void Boot(Type activityType, params string[] options)
         {
+            string unknown = options.FirstOrDefault(o => !Options.Split(' ').Contains(o));
+            if (unknown != null)
+            {
+                throw new ArgumentException("unknown option " + unknown + " (options: " + Options + ")");
+            }
             EndProcess("phone restarted", false);
             lock (s_lock)
             {
@@ -109,9 +116,9 @@ namespace Android.Testing
                 {
                     GrantedPermissions.Add(Manifest.Permission.AccessFineLocation);
                 }
-                foreach (string option in options.Where(o => !new[] { "--night", "--offline", "--bluetooth-off", "--location-granted" }.Contains(o)))
+                if (options.Contains("--coarse-location-granted"))
                 {
-                    throw new ArgumentException("unknown option " + option + " (known: --night --location-granted --offline --bluetooth-off)");
+                    GrantedPermissions.Add(Manifest.Permission.AccessCoarseLocation);
                 }
                 PermissionRequests.Clear();
                 Preferences.Clear();

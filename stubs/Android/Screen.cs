@@ -80,22 +80,33 @@ namespace Android.Testing
             string verb = words.Length > 0 ? words[0].ToLowerInvariant() : "show";
             string arg = words.Length > 1 ? words[1].Trim() : "";
             string message = null;
-            switch (verb + (arg == "on" || arg == "off" ? " " + arg : ""))
+            bool toggle = verb == "screen" || verb == "network" || verb == "night" || verb == "bluetooth";
+            try
             {
-                case "show": break;
-                case "tap": message = Tap(arg, false); break;
-                case "menu": message = Tap(arg, true); break;
-                case "answer": message = Answer(arg); break;
-                case "back": message = Phone.OnUi(Back); break;
-                case "touch": message = Phone.OnUi(Touch); break;
-                case "wait": Thread.Sleep(TimeSpan.FromSeconds(double.Parse(arg, CultureInfo.InvariantCulture))); break;
-                case "screen on": case "screen off": Phone.SetScreen(arg == "on"); break;
-                case "network on": case "network off": Phone.SetNetwork(arg == "on"); break;
-                case "night on": case "night off": Phone.SetNight(arg == "on"); break;
-                case "bluetooth on": case "bluetooth off": Phone.SetBluetooth(arg == "on"); break;
-                case "open": Phone.Open(); break;
-                case "quit": Phone.EndProcess("quit"); break;
-                default: message = "unknown command; commands: " + Commands; break;
+                switch (toggle ? verb + " " + arg : verb)
+                {
+                    case "show": break;
+                    case "tap": message = Tap(arg, false); break;
+                    case "menu": message = Tap(arg, true); break;
+                    case "answer": message = Answer(arg); break;
+                    case "back": message = Phone.OnUi(Back); break;
+                    case "touch": message = Phone.OnUi(Touch); break;
+                    case "wait":
+                        double.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds);
+                        Thread.Sleep(TimeSpan.FromSeconds(seconds));
+                        break;
+                    case "screen on": case "screen off": Phone.SetScreen(arg == "on"); break;
+                    case "network on": case "network off": Phone.SetNetwork(arg == "on"); break;
+                    case "night on": case "night off": Phone.SetNight(arg == "on"); break;
+                    case "bluetooth on": case "bluetooth off": Phone.SetBluetooth(arg == "on"); break;
+                    case "open": Phone.Open(); break;
+                    case "quit": Phone.EndProcess("quit"); break;
+                    default: message = "unknown command; commands: " + Commands; break;
+                }
+            }
+            catch (TimeoutException e)
+            {
+                message = e.Message;
             }
             Phone.Settle();
             return (message == null ? "" : message + "\n") + Text();
@@ -410,11 +421,6 @@ namespace Android.Testing
         private static void RenderPage(Page page, StringBuilder text, List<Target> targets)
         {
             text.Append("== " + page.Title + " ==\n");
-            foreach (ToolbarItem item in page.ToolbarItems)
-            {
-                text.Append("[ " + item.Text + " ] (toolbar)\n");
-                targets.Add(new Target { Text = item.Text, Tap = ((IMenuItemController)item).Activate, Enabled = item.IsEnabled });
-            }
             if (page is ContentPage content && content.Content != null)
             {
                 RenderView(content.Content, text, targets);
@@ -427,7 +433,6 @@ namespace Android.Testing
             {
                 return;
             }
-            int start = text.Length;
             Grid grid = element.Parent as Grid;
             string at = grid != null && grid.RowDefinitions.Count > 2 && grid.ColumnDefinitions.Count > 2
                 ? " @ row " + Grid.GetRow(element) + ", col " + Grid.GetColumn(element) : "";
@@ -447,15 +452,6 @@ namespace Android.Testing
                 case Switch toggle:
                     text.Append("(switch " + (toggle.IsToggled ? "on" : "off") + ")" + at + "\n");
                     break;
-                case Entry entry:
-                    text.Append("[entry: " + (entry.Text ?? entry.Placeholder) + "]" + at + "\n");
-                    break;
-                case ProgressBar progress:
-                    text.Append("progress " + (int)Math.Round(progress.Progress * 100) + "%" + at + "\n");
-                    break;
-                case ActivityIndicator busy:
-                    text.Append(busy.IsRunning ? "(working...)\n" : "");
-                    break;
                 case ListView list:
                     RenderList(list, text, targets);
                     break;
@@ -465,11 +461,6 @@ namespace Android.Testing
                         RenderView(child, text, targets);
                     }
                     break;
-            }
-            TapGestureRecognizer tap = (element as View)?.GestureRecognizers.OfType<TapGestureRecognizer>().FirstOrDefault();
-            if (tap != null)
-            {
-                targets.Add(new Target { Text = text.ToString(start, text.Length - start), Tap = () => tap.SendTapped((View)element), Enabled = ((View)element).IsEnabled });
             }
         }
 
@@ -490,9 +481,6 @@ namespace Android.Testing
                 {
                     case TextCell textCell:
                         row = textCell.Text + (string.IsNullOrEmpty(textCell.Detail) ? "" : " | " + textCell.Detail);
-                        break;
-                    case SwitchCell switchCell:
-                        row = switchCell.Text + " (switch " + (switchCell.On ? "on" : "off") + ")";
                         break;
                     case ViewCell viewCell:
                         StringBuilder inner = new StringBuilder();

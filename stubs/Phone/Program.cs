@@ -9,7 +9,15 @@ namespace Phone
         public static int Main(string[] args)
         {
             Screen.Noticed += notice => Console.WriteLine("* " + notice);
-            Android.Testing.Phone.Boot(typeof(Apiary.MainActivity), args);
+            try
+            {
+                Android.Testing.Phone.Boot(typeof(Apiary.MainActivity), args);
+            }
+            catch (ArgumentException e)
+            {
+                Console.Error.WriteLine(e.Message);
+                return 2;
+            }
             Console.WriteLine(Screen.Text());
             Console.WriteLine("commands: " + Screen.Commands);
             string line;
