@@ -302,8 +302,12 @@ namespace Plugin.BLE
                     AdvertisingInterval = data[1] + (data[2] << 8);
                     break;
                 case 'P':
-                    Period = (data[1] + (data[2] << 8)) / 60;
-                    Console.WriteLine("radio: " + Name + " logs every " + Period + " minutes");
+                    int period = (data[1] + (data[2] << 8)) / 60;
+                    if (period != Period)
+                    {
+                        Period = period;
+                        Console.WriteLine("radio: " + Name + " logs every " + Period + " minutes");
+                    }
                     break;
                 case 'i':
                     Log.Clear();
