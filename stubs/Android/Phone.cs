@@ -129,6 +129,8 @@ namespace Android.Testing
                 Starts = 0;
                 LauncherActivity = activityType;
                 Package = ReadManifest(activityType.Assembly);
+                // The app's private files folder (SpecialFolder.Personal) exists on a phone.
+                Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.Create);
                 Screen.Reset();
             }
             Launch(new Intent(null, activityType).AddFlags(ActivityFlags.NewTask));
