@@ -13,7 +13,25 @@ namespace Plugin.BLE
 {
     public static class CrossBluetoothLE
     {
-        public static IBluetoothLE Current { get; } = new BluetoothLE();
+        private static IBluetoothLE s_current;
+        private static string s_process;
+
+        /// <summary>
+        /// One per app process, as on a phone: a new process does not hear the old one's listeners.
+        /// </summary>
+        public static IBluetoothLE Current
+        {
+            get
+            {
+                string process = global::Android.Testing.Phone.BootNumber + "." + global::Android.Testing.Phone.Starts;
+                if (process != s_process)
+                {
+                    s_current = new BluetoothLE();
+                    s_process = process;
+                }
+                return s_current;
+            }
+        }
     }
 
     internal class BluetoothLE : IBluetoothLE

@@ -9,7 +9,7 @@ namespace Plugin.BLE
 {
     /// <summary>
     /// The simulated peripherals. They load on first use from APIARY_RADIO, else stubs/Plugin.BLE/peripherals.json
-    /// of the checkout this program runs from; tests and the Phone program change the world through here.
+    /// (copied beside the program); tests and the Phone program change the world through here.
     /// </summary>
     public static class Radio
     {
@@ -77,14 +77,10 @@ namespace Plugin.BLE
             return BluetoothOn && peripheral.PoweredOn && peripheral.InRange;
         }
 
+        // stubs/Plugin.BLE/peripherals.json, copied beside the program by the build.
         private static string DefaultPath()
         {
-            var folder = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!Directory.Exists(Path.Combine(folder.FullName, "stubs")))
-            {
-                folder = folder.Parent;
-            }
-            return Path.Combine(folder.FullName, "stubs", "Plugin.BLE", "peripherals.json");
+            return Path.Combine(AppContext.BaseDirectory, "peripherals.json");
         }
     }
 }

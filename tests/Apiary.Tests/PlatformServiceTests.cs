@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Android.Bluetooth;
 using Android.Testing;
 using Plugin.BLE;
@@ -45,39 +46,39 @@ namespace Apiary.Tests
         }
 
         [Fact]
-        public void Bluetooth_extras_switch_the_adapter_and_the_scan_follows()
+        public async Task Bluetooth_extras_switch_the_adapter_and_the_scan_follows()
         {
             using (AppRun app = new AppRun().Start("--location-granted"))
             {
                 IBLEPlatformSpecificExtras extras = AppRun.Service<IBLEPlatformSpecificExtras>();
                 extras.TurnOffBluetooth();
                 Assert.Contains("bluetooth off", app.Screen);
-                Assert.Empty(Scan());
+                Assert.Empty(await Scan());
 
                 extras.TurnOnBluetooth();
                 Assert.Contains("bluetooth on", app.Screen);
-                Assert.Contains("T2-0001", Scan().Select(d => d.Name));
+                Assert.Contains("T2-0001", (await Scan()).Select(d => d.Name));
             }
         }
 
         [Fact]
-        public void Bluetooth_extras_refresh_clear_and_close_the_gatt_link()
+        public async Task Bluetooth_extras_refresh_clear_and_close_the_gatt_link()
         {
             using (new AppRun().Start("--location-granted"))
             {
                 IBLEPlatformSpecificExtras extras = AppRun.Service<IBLEPlatformSpecificExtras>();
                 IAdapter adapter = CrossBluetoothLE.Current.Adapter;
-                IDevice device = Scan().First(d => d.Name == "T2-0001");
-                adapter.ConnectToDeviceAsync(device).Wait();
+                IDevice device = (await Scan()).First(d => d.Name == "T2-0001");
+                await adapter.ConnectToDeviceAsync(device);
                 object gatt = extras.GetGatt(device);
                 Assert.IsType<BluetoothGatt>(gatt);
 
-                IReadOnlyList<IService> services = device.GetServicesAsync().Result;
-                Assert.Same(services, device.GetServicesAsync().Result);
+                IReadOnlyList<IService> services = await device.GetServicesAsync();
+                Assert.Same(services, await device.GetServicesAsync());
                 Assert.True(extras.TryGattRefresh(gatt));
-                Assert.NotSame(services, services = device.GetServicesAsync().Result);
+                Assert.NotSame(services, services = await device.GetServicesAsync());
                 extras.ClearServices(device);
-                Assert.NotSame(services, device.GetServicesAsync().Result);
+                Assert.NotSame(services, await device.GetServicesAsync());
 
                 extras.CloseConnection(device);
                 Assert.Equal(DeviceState.Disconnected, device.State);
@@ -161,13 +162,13 @@ namespace Apiary.Tests
         }
 
         // One round of advertisements heard through the app's Bluetooth adapter.
-        private static List<IDevice> Scan()
+        private static async Task<List<IDevice>> Scan()
         {
             List<IDevice> found = new List<IDevice>();
             IAdapter adapter = CrossBluetoothLE.Current.Adapter;
             System.EventHandler<Plugin.BLE.Abstractions.EventArgs.DeviceEventArgs> heard = (sender, e) => { lock (found) { found.Add(e.Device); } };
             adapter.DeviceDiscovered += heard;
-            adapter.StartScanningForDevicesAsync().Wait();
+            await adapter.StartScanningForDevicesAsync();
             adapter.DeviceDiscovered -= heard;
             return found;
         }

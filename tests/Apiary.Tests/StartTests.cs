@@ -1,5 +1,5 @@
 using System;
-using System.ComponentModel;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using Android.Testing;
@@ -29,6 +29,7 @@ namespace Apiary.Tests
                 Assert.Contains(Android.Manifest.Permission.AccessFineLocation, Phone.GrantedPermissions);
                 Assert.Equal(1, Phone.Starts);
                 Assert.DoesNotContain(Android.Testing.Screen.Notices, n => n.Contains("crashed"));
+                Assert.True(File.Exists(Path.Combine(app.Home, "Documents", "database.db3")), "the database is not in the app's HOME");
             }
         }
 
@@ -45,7 +46,7 @@ namespace Apiary.Tests
                 screen = app.Run("menu Devices");
                 Assert.Contains("== Devices ==", screen);
                 Assert.Contains("[ Sync all devices ]", screen);
-                Assert.Contains("T2-0001", screen);
+                app.WaitFor("T2-0001"); // the list refreshes and rescans on appearing
             }
         }
 

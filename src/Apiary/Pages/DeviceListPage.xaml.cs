@@ -26,13 +26,19 @@ namespace Apiary.Pages
             InitializeComponent();
             Devices = new ObservableCollection<NorvoLorBaseViewModel>();
             BindingContext = this;
-            CrossBluetoothLE.Current.Adapter.DeviceDiscovered += Adapter_DeviceDiscovered;
         }
 
         protected override void OnAppearing()
         {
             base.OnAppearing();
+            CrossBluetoothLE.Current.Adapter.DeviceDiscovered += Adapter_DeviceDiscovered;
             Refresh();
+        }
+
+        protected override void OnDisappearing()
+        {
+            base.OnDisappearing();
+            CrossBluetoothLE.Current.Adapter.DeviceDiscovered -= Adapter_DeviceDiscovered;
         }
 
         /// <summary>
@@ -55,7 +61,7 @@ namespace Apiary.Pages
         private async void Adapter_DeviceDiscovered(object sender, DeviceEventArgs e)
         {
             var found = new NorvoLorBaseModel(e.Device);
-            if (found.Model == 0)
+            if (found.Model == 0 && found.DeviceID != "00:00:00")
             {
                 return;
             }

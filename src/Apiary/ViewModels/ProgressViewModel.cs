@@ -491,7 +491,7 @@ namespace Apiary.ViewModels
                     progress.UploadTextColor = color;
                     progress.Redraw();
                 }
-                else if (step == DataRetrevialSendStep.ConnectingToDevice)
+                else if (step == DataRetrevialSendStep.ConnectingToDevice || step == DataRetrevialSendStep.DownloadingLogComplete)
                 {
                     progress.DownloadText = message;
                     progress.DownloadTextColor = color;
