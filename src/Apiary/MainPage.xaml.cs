@@ -14,6 +14,8 @@ namespace Apiary
         {
             InitializeComponent();
             _devicesPage = (NavigationPage)Detail;
+            // The update and wake screens close back to the device list.
+            MessagingCenter.Subscribe<App>(this, "OnOTAClose", async (sender) => await _devicesPage.PopToRootAsync());
         }
 
         private void OnDevicesClicked(object sender, System.EventArgs e)

@@ -66,10 +66,7 @@ namespace Apiary.Pages
                 return;
             }
             var device = new NorvoLorBaseViewModel(found);
-            if (DependencyService.Get<IInternetConnectionStatus>().IsConnected())
-            {
-                device.MyNorvolorDeviceInfo = await new BIODataService().GetBIODeviceAsync(found.Name);
-            }
+            device.MyNorvolorDeviceInfo = await new BIODataService().GetBIODeviceAsync(found.Name);
             Device.BeginInvokeOnMainThread(() =>
             {
                 var stored = Devices.FirstOrDefault(x => x.Name == found.Name);

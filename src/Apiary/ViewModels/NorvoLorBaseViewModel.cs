@@ -86,7 +86,7 @@ namespace Apiary.ViewModels
         {
             get
             {
-                return "Model " + Model + "  Firmware " + Firmware + "  Battery " + Battery + "%  " + Sample + " readings";
+                return "Model " + Model + "  Firmware " + Firmware + "  Battery " + Battery + "%  " + Sample + " readings every " + BaseModel.SamplePeriod / 60 + " minutes";
             }
         }
 

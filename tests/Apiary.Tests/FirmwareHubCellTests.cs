@@ -1,0 +1,377 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using Android.Testing;
+using Apiary.Models;
+using Apiary.Pages;
+using Apiary.Services;
+using Apiary.ViewModels;
+using Plugin.BLE;
+using Plugin.BLE.Abstractions;
+using Plugin.BLE.Abstractions.Contracts;
+using Plugin.BLE.Abstractions.EventArgs;
+using Plugin.BLE.Abstractions.Exceptions;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Apiary.Tests
+{
+    // Issue 5: firmware update over the air and its cancel, the hub log read and the cell hub wake.
+    public class FirmwareHubCellTests
+    {
+        [Fact]
+        public void Update_firmware_warns_of_a_weak_battery_runs_to_OTA_Complete_and_the_rescan_shows_the_new_version()
+        {
+            string radio = "[" + Sensor("WP-0001", "4E:57:01", 57, "1.05", false, 20) + "]";
+            using (AppRun app = new AppRun { RadioJson = radio }.Start("--location-granted"))
+            {
+                app.WaitFor("WP-0001");
+                Assert.Contains("[ Update Firmware ]", app.Run("tap WP-0001"));
+                app.Run("tap Update Firmware");
+                app.WaitFor("Update to Ver 1.10");
+                app.Run("answer Yes");
+                app.WaitFor("Battery Low");
+                app.Run("answer Yes");
+                string screen = app.WaitFor("UPDATES COMPLETE", 20);
+                Assert.Matches(@"\* WP-0001 .*\| Complete", screen);
+                Assert.Equal("1.10", Radio.Find("WP-0001").Firmware);
+
+                app.Run("tap Close");
+                app.WaitFor("OTA Complete");
+                app.Run("answer OK");
+                app.WaitFor("WP-0001 | Model 57  Firmware 1.10");
+            }
+        }
+
+        [Fact]
+        public void Cancel_all_stops_an_update_still_connecting_and_the_sensor_keeps_its_firmware()
+        {
+            using (AppRun app = new AppRun().Start("--location-granted"))
+            {
+                app.WaitFor("T2-0001");
+                app.Run("tap T2-0001");
+                Peripheral sensor = Radio.Find("T2-0001");
+                // Out of reach, the update keeps trying to connect (a retry every second).
+                Radio.Remove("T2-0001");
+                app.Run("tap Update Firmware");
+                app.Run("answer Yes");
+                app.WaitFor("Connecting, may take 60 seconds");
+
+                app.Run("tap Cancel");
+                app.WaitFor("Firmware updates in progress");
+                app.Run("answer Cancel all");
+                // Back in reach at once: an update still trying would now connect and go on.
+                sensor.InRange = true;
+                app.WaitFor("T2-0001 | Retry not successful.", 3);
+                app.WaitFor("OTA Complete");
+                app.Run("answer OK");
+                app.WaitFor("T2-0001 | Model 47  Firmware 5.10");
+                Assert.False(sensor.Ota);
+                Assert.Equal("5.10", sensor.Firmware);
+            }
+        }
+
+        [Fact]
+        public void Hub_log_read_lists_each_sensors_entries_and_closes_after_Hub_Sync_Complete()
+        {
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(output));
+            try
+            {
+                using (AppRun app = new AppRun().Start("--location-granted"))
+                {
+                    List<HubRecord> records = Radio.Find("CELL-0001").Records;
+                    List<string> texts = new List<string>();
+                    HubLogReadViewModel hub = PushHubLogRead(app, "CELL-0001", (sender, e) =>
+                    {
+                        lock (texts)
+                        {
+                            texts.Add(((HubLogReadViewModel)sender).HubText);
+                        }
+                    });
+
+                    string screen = app.WaitFor("Hub Sync Complete");
+                    var sensors = records.GroupBy(r => r.Sensor).ToList();
+                    Assert.Contains("The hub retrieved data from " + sensors.Count + " NorvoLor devices", screen);
+                    foreach (var sensor in sensors)
+                    {
+                        Assert.Contains(sensor.Key + "  entries : " + sensor.Count(), output.ToString());
+                    }
+                    int length = records.Count * 30;
+                    lock (texts)
+                    {
+                        Assert.Contains(texts, t => t.EndsWith("Connecting"));
+                        Assert.Contains("In progress Length " + length + ", index 18: 0%", texts);
+                        Assert.Contains(texts, t => t.EndsWith("Cleaning Up"));
+                    }
+                    Assert.Equal("In progress Length " + length + ", index " + length + ": 1%", hub.HubText);
+
+                    screen = app.Run("answer OK");
+                    Assert.Contains("== Device Details ==", screen);
+                    Assert.DoesNotContain("Hub Log", screen);
+                }
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+        }
+
+        [Fact]
+        public void Hub_that_stops_mid_read_ends_in_connection_lost_without_the_summary()
+        {
+            using (AppRun app = new AppRun { WithServer = true }.Start("--location-granted"))
+            {
+                HubLogReadViewModel hub = PushHubLogRead(app, "CELL-0001", (sender, e) =>
+                {
+                    // The hub goes out of range as the first packet of records arrives.
+                    if (((HubLogReadViewModel)sender).HubText.Contains("index 18:"))
+                    {
+                        Radio.Remove("CELL-0001");
+                    }
+                });
+
+                app.WaitFor("CONNECTION LOST");
+                AppRun.WaitUntil(() => app.Server.LogEntries.Any(l => l.Contains("Adapter connection lost")), "the lost link logged");
+                Phone.Settle();
+                Assert.DoesNotContain("Hub Sync Complete", app.Screen);
+                Assert.DoesNotContain("Cleaning Up", hub.HubText);
+                Assert.Contains("== Device Details ==", app.Run("tap Close"));
+            }
+        }
+
+        [Fact]
+        public void Wake_CELL_wakes_the_hub_through_the_setup_service_and_Close_returns_to_the_list()
+        {
+            using (AppRun app = new AppRun().Start("--location-granted"))
+            {
+                app.WaitFor("CELL-0001");
+                Assert.Contains("[ Wake CELL ]", app.Run("tap CELL-0001"));
+                app.Run("tap Wake CELL");
+                string screen = app.WaitFor("UPDATES COMPLETE", 20);
+                Assert.Matches(@"\* CELL-0001 .*\| Complete", screen);
+                Assert.Equal(1, Radio.Find("CELL-0001").CellWakes);
+
+                Assert.Contains("== Devices ==", app.Run("tap Close"));
+            }
+        }
+
+        [Fact]
+        public async Task Ota_file_is_chosen_by_model_and_an_advertised_name_overrides_it()
+        {
+            // Firmware after the update (taken from the image): OTAW2 -> 49 file, OTAWH -> 52, plain OTA
+            // (no model advertised) -> the 47 file, model 58 -> 58, a name "OTA_57..." -> 57 over model 47.
+            var expected = new Dictionary<string, string>
+            {
+                { "W2-0009", "3.10" }, { "WH-0009", "1.20" }, { "T-0009", "5.14" }, { "DIY-0009", "1.05" }, { "OTA_5709", "1.10" }
+            };
+            string radio = "[" + Sensor("W2-0009", "4E:49:09", 49, "3.05", true) + "," + Sensor("WH-0009", "4E:52:09", 52, "1.10", true)
+                + "," + Sensor("T-0009", "4E:41:09", 41, "2.80", true) + "," + Sensor("DIY-0009", "4E:58:09", 58, "1.02", false)
+                + "," + Sensor("OTA_5709", "4E:47:09", 47, "5.10", false) + "]";
+            using (new AppRun { RadioJson = radio }.Start("--location-granted"))
+            {
+                List<IDevice> devices = await Scan();
+                Assert.Equal(new[] { "DIY-0009", "OTA", "OTAW2", "OTAWH", "OTA_5709" }, devices.Select(d => d.Name).OrderBy(n => n, StringComparer.Ordinal));
+
+                // Each update as OTAProgressViewModel starts it; they run side by side.
+                bool[] results = await Task.WhenAll(devices.Select(device => Task.Run(async () =>
+                {
+                    var completed = new TaskCompletionSource<bool>();
+                    var service = new OtaUpdateService(new NorvoLorModelView(device, device.Name), (m, line) => { }, (m, ok, e) =>
+                    {
+                        completed.TrySetResult(ok);
+                        return Task.CompletedTask;
+                    });
+                    Assert.True(await service.TriggerUpdate(device, new CancellationTokenSource()));
+                    return await completed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+                })));
+
+                Assert.All(results, Assert.True);
+                Assert.All(expected, e => Assert.Equal(e.Value, Radio.Find(e.Key).Firmware));
+                Assert.DoesNotContain(Radio.Peripherals, p => p.Ota);
+            }
+        }
+
+        [Fact]
+        public async Task Upload_sends_each_embedded_image_in_20_byte_chunks_with_a_short_last_one()
+        {
+            using (new AppRun { RadioJson = "[]" }.Start("--location-granted"))
+            {
+                FieldInfo[] files = typeof(FirmwareVersions).GetFields().Where(f => f.Name.EndsWith("_OTA_Filename")).ToArray();
+                Assert.Equal(6, files.Length);
+                foreach (FieldInfo file in files)
+                {
+                    // Latest_47_OTA_Filename goes with Latest_47_Version.
+                    string model = file.Name.Split('_')[1];
+                    double version = (double)typeof(FirmwareVersions).GetField("Latest_" + model + "_Version").GetValue(null);
+                    var data = new RecordingCharacteristic();
+                    var progress = new List<string>();
+                    var service = new OtaUpdateService(null, (m, line) => progress.Add(line), null);
+
+                    Assert.True(await service.UploadFile((string)file.GetValue(null), data));
+                    // 256 bytes: twelve chunks of 20, then 16.
+                    Assert.Equal(Enumerable.Repeat(20, 12).Append(16), data.Writes.Select(w => w.Length));
+                    byte[] image = data.Writes.SelectMany(w => w).ToArray();
+                    int hundredths = (int)Math.Round(version * 100);
+                    Assert.Equal(new[] { byte.Parse(model), (byte)(hundredths / 100), (byte)(hundredths % 100) }, image.Take(3));
+                    Assert.Equal(new[] { "0%    " }, progress);
+                }
+            }
+        }
+
+        [Theory]
+        // model, raw temperature, degrees F, then the weights as recorded (R, L, R2, L2) and the total weight.
+        [InlineData(41, 32768, 108.5, 0, 0, 0, 0, 0)]
+        [InlineData(42, 65535, 266.0, 0, 0, 0, 0, 0)]
+        [InlineData(43, 0, -49.0, 22.6, 23.1, 0, 0, 45.7)]
+        [InlineData(47, 8460, 94.28, 0, 0, 0, 0, 0)]
+        [InlineData(49, 8180, 89.24, 23.1, 22.6, 22.4, 21.9, 90.0)]
+        [InlineData(57, 8180, 89.24, 23.1, 22.6, 22.4, 21.9, 45.7)]
+        public void Hub_record_of_30_bytes_reads_per_model(int model, int temperature, double fahrenheit, double w15, double w17, double w19, double w21, double weight)
+        {
+            byte[] record = new byte[30];
+            new byte[] { 0x4E, 0x47, 0x02, (byte)model }.CopyTo(record, 0);
+            BitConverter.GetBytes(1797055260).CopyTo(record, 4);
+            record[8] = 0x2C;
+            record[9] = 0x01;
+            record[10] = unchecked((byte)-71);
+            record[11] = 66;
+            record[12] = (byte)temperature;
+            record[13] = (byte)(temperature >> 8);
+            record[14] = 61;
+            double[] weights = { w15, w17, w19, w21 };
+            for (int i = 0; i < 4; i++)
+            {
+                int raw = weights[i] == 0 ? 0 : (int)Math.Round(weights[i] * 100) + 32767;
+                record[15 + 2 * i] = (byte)raw;
+                record[16 + 2 * i] = (byte)(raw >> 8);
+            }
+
+            var reading = new NorvoLorLogReading(record);
+            Assert.Equal("4E:47:02", reading.UUID);
+            Assert.Equal(model.ToString(), reading.Model);
+            Assert.Equal(1797055260, reading.Unix_Time);
+            Assert.Equal(300, reading.Sample);
+            Assert.Equal(-71, reading.Signal);
+            Assert.Equal(66, reading.Battery);
+            Assert.Equal(61, reading.Humidity);
+            Assert.Equal(fahrenheit, reading.Temperature, 2);
+            Assert.Equal(weight, reading.Weight, 2);
+            if (model == 43)
+            {
+                Assert.Equal(new[] { w15, w17 }, new[] { reading.WeightL, reading.WeightR });
+            }
+            else if (weight != 0)
+            {
+                Assert.Equal(weights, new[] { reading.WeightR, reading.WeightL, reading.WeightR2, reading.WeightL2 });
+            }
+
+            // A trailing partial record (the hub log is cut into 30-byte records) reads as zero-filled.
+            var partial = new NorvoLorLogReading(record.Take(5).ToArray());
+            Assert.Equal("4E:47:02", partial.UUID);
+            Assert.Equal(record[4], partial.Unix_Time);
+            Assert.Equal(0, partial.Battery);
+        }
+
+        [Fact]
+        public async Task Cell_wake_of_a_hub_that_does_not_answer_throws_and_neither_completes_nor_wakes_it()
+        {
+            using (new AppRun().Start("--location-granted"))
+            {
+                IDevice hub = (await Scan()).Single(d => d.Name == "CELL-0001");
+                Radio.Remove("CELL-0001");
+                var progress = new List<string>();
+                bool completed = false;
+                var service = new CellWifiService(new NorvoLorModelView(hub, hub.Name), (m, line) => progress.Add(line), (m, ok, e) =>
+                {
+                    completed = true;
+                    return Task.CompletedTask;
+                });
+
+                // Nothing in the service catches it: on the wake page it ends the app, which restarts itself.
+                await Assert.ThrowsAsync<DeviceConnectionException>(() => service.WakeUpCell(hub, new CancellationTokenSource()));
+                Assert.Equal(new[] { "Connecting-" }, progress);
+                Assert.False(completed);
+                Assert.Equal(0, Radio.Find("CELL-0001").CellWakes);
+            }
+        }
+
+        private static string Sensor(string name, string id, int model, string firmware, bool ota, int battery = 90)
+        {
+            return "{\"name\": \"" + name + "\", \"id\": \"" + id + "\", \"model\": " + model + ", \"firmware\": \"" + firmware
+                + "\", \"battery\": " + battery + ", \"period\": 60, \"ota\": " + (ota ? "true" : "false") + "}";
+        }
+
+        // Opens the hub's details, then pushes HubLogReadPage for it as DeviceDetailsViewModel.GrabHub does
+        // (no button label leads there); changed sees every HubText change from the start.
+        private static HubLogReadViewModel PushHubLogRead(AppRun app, string hub, PropertyChangedEventHandler changed)
+        {
+            app.WaitFor(hub);
+            app.Run("tap " + hub);
+            return AppRun.Ui(() =>
+            {
+                Page details = ((NavigationPage)((MainPage)Application.Current.MainPage).Detail).CurrentPage;
+                HubLogReadPage page = new HubLogReadPage(((DeviceDetailsViewModel)details.BindingContext).localItem);
+                HubLogReadViewModel model = (HubLogReadViewModel)page.BindingContext;
+                model.PropertyChanged += changed;
+                Application.Current.MainPage.Navigation.PushModalAsync(new NavigationPage(page));
+                return model;
+            });
+        }
+
+        private static async Task<List<IDevice>> Scan()
+        {
+            var heard = new List<IDevice>();
+            EventHandler<DeviceEventArgs> discovered = (sender, e) =>
+            {
+                lock (heard)
+                {
+                    heard.Add(e.Device);
+                }
+            };
+            CrossBluetoothLE.Current.Adapter.DeviceDiscovered += discovered;
+            await CrossBluetoothLE.Current.Adapter.StartScanningForDevicesAsync();
+            CrossBluetoothLE.Current.Adapter.DeviceDiscovered -= discovered;
+            return heard;
+        }
+
+        // The OTA data characteristic as UploadFile sees it: keeps every chunk written.
+        private class RecordingCharacteristic : ICharacteristic
+        {
+            public readonly List<byte[]> Writes = new List<byte[]>();
+
+            public event EventHandler<CharacteristicUpdatedEventArgs> ValueUpdated
+            {
+                add { }
+                remove { }
+            }
+
+            public Guid Id => OtaConstants.OtaDataCharactaristic;
+            public byte[] Value => null;
+            public CharacteristicPropertyType Properties => CharacteristicPropertyType.WriteWithoutResponse;
+            public CharacteristicWriteType WriteType { get; set; }
+
+            public Task<bool> WriteAsync(byte[] data, CancellationToken cancellationToken = default(CancellationToken))
+            {
+                Writes.Add(data);
+                return Task.FromResult(true);
+            }
+
+            public Task StartUpdatesAsync()
+            {
+                return Task.CompletedTask;
+            }
+
+            public Task StopUpdatesAsync()
+            {
+                return Task.CompletedTask;
+            }
+        }
+    }
+}
