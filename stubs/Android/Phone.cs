@@ -129,6 +129,8 @@ namespace Android.Testing
                 Starts = 0;
                 LauncherActivity = activityType;
                 Package = ReadManifest(activityType.Assembly);
+                // Web requests go out only while the phone is online.
+                System.Net.Http.HttpClient.DefaultProxy = new Network();
                 // The app's private files folder (SpecialFolder.Personal) exists on a phone.
                 Environment.GetFolderPath(Environment.SpecialFolder.Personal, Environment.SpecialFolderOption.Create);
                 Screen.Reset();
@@ -277,6 +279,23 @@ namespace Android.Testing
         public static void SetNetwork(bool on)
         {
             Online = on;
+        }
+
+        // The phone's network as the app's web requests see it: while offline every request goes to a
+        // loopback port where nothing listens, so it fails.
+        private class Network : System.Net.IWebProxy
+        {
+            public System.Net.ICredentials Credentials { get; set; }
+
+            public Uri GetProxy(Uri destination)
+            {
+                return new Uri("http://127.0.0.1:9/");
+            }
+
+            public bool IsBypassed(Uri host)
+            {
+                return Online;
+            }
         }
 
         public static void SetBluetooth(bool on)

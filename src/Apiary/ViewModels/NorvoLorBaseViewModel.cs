@@ -86,7 +86,8 @@ namespace Apiary.ViewModels
         {
             get
             {
-                return "Model " + Model + "  Firmware " + Firmware + "  Battery " + Battery + "%  " + Sample + " readings every " + BaseModel.SamplePeriod / 60 + " minutes";
+                string period = BaseModel.SamplePeriod == null ? "" : " every " + BaseModel.SamplePeriod / 60 + " minutes";
+                return "Model " + Model + "  Firmware " + Firmware + "  Battery " + Battery + "%  " + Sample + " readings" + period;
             }
         }
 
