@@ -1,8 +1,18 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.Json.Nodes;
 using System.Threading;
+using System.Threading.Tasks;
 using Android.Testing;
+using Apiary.Pages;
 using HiveLog;
+using Plugin.BLE;
+using Plugin.BLE.Abstractions.Contracts;
+using Plugin.BLE.Abstractions.EventArgs;
 using Xamarin.Forms;
 using Xunit;
 
@@ -17,6 +27,9 @@ namespace Apiary.Tests
     public sealed class AppRun : IDisposable
     {
         public static readonly string RepoRoot = FindRoot();
+        public static readonly string DefaultRadio = Path.Combine(RepoRoot, "stubs", "Plugin.BLE", "peripherals.json");
+        /// <summary>Where the readings of a Sensor log start.</summary>
+        public static readonly DateTime SensorLogStart = new DateTime(2026, 12, 12, 6, 0, 0, DateTimeKind.Utc);
 
         /// <summary>Start the hive-log stand-in (Server) with Registry (default stubs/BioServer/registry.json).</summary>
         public bool WithServer { get; set; }
@@ -33,7 +46,7 @@ namespace Apiary.Tests
         {
             Home = Directory.CreateTempSubdirectory("apiary-test-").FullName;
             Environment.SetEnvironmentVariable("HOME", Home);
-            string radio = Path.Combine(RepoRoot, "stubs", "Plugin.BLE", "peripherals.json");
+            string radio = DefaultRadio;
             if (RadioJson != null)
             {
                 radio = Path.Combine(Home, "peripherals.json");
@@ -100,6 +113,64 @@ namespace Apiary.Tests
         public static T Service<T>() where T : class
         {
             return Ui(() => DependencyService.Get<T>());
+        }
+
+        /// <summary>One round of advertisements heard through the app's Bluetooth adapter.</summary>
+        public static async Task<List<IDevice>> Scan()
+        {
+            var heard = new List<IDevice>();
+            EventHandler<DeviceEventArgs> discovered = (sender, e) =>
+            {
+                lock (heard)
+                {
+                    heard.Add(e.Device);
+                }
+            };
+            IAdapter adapter = CrossBluetoothLE.Current.Adapter;
+            adapter.DeviceDiscovered += discovered;
+            await adapter.StartScanningForDevicesAsync();
+            adapter.DeviceDiscovered -= discovered;
+            return heard;
+        }
+
+        /// <summary>The device list page, the root of the main page's detail.</summary>
+        public static DeviceListPage DeviceList()
+        {
+            return (DeviceListPage)((NavigationPage)((MainPage)Application.Current.MainPage).Detail).RootPage;
+        }
+
+        /// <summary>
+        /// A sensor for RadioJson logging readings every hour from SensorLogStart (the 47 family's second reading 5 s
+        /// after the first), with changing temperature, humidity and, on scales, weights.
+        /// </summary>
+        public static string Sensor(string name, string id, int model, string firmware, int readings = 0, int battery = 80, bool ota = false)
+        {
+            var log = new StringBuilder();
+            bool scale = model == 43 || model == 49 || model == 57 || model == 58;
+            for (int i = 0; i < readings; i++)
+            {
+                int seconds = model < 44 || i == 0 ? i * 3600 : 5 + (i - 1) * 3600;
+                log.Append(i == 0 ? "" : ",").Append(string.Format(CultureInfo.InvariantCulture,
+                    "{{\"time\":\"{0:yyyy-MM-ddTHH:mm:ssZ}\",\"temperature\":{1},\"humidity\":{2}", SensorLogStart.AddSeconds(seconds), 30 + i % 50 * 0.37, 40 + i % 50));
+                if (scale)
+                {
+                    log.Append(string.Format(CultureInfo.InvariantCulture, ",\"weightL\":{0},\"weightR\":{1}", 20 + i % 9 * 0.11, 21 - i % 7 * 0.13));
+                    if (model != 43)
+                    {
+                        log.Append(string.Format(CultureInfo.InvariantCulture, ",\"weightL2\":{0},\"weightR2\":{1}", 19.5 + i % 5 * 0.07, 22.25));
+                    }
+                }
+                log.Append("}");
+            }
+            return "{\"name\":\"" + name + "\",\"id\":\"" + id + "\",\"model\":" + model + ",\"firmware\":\"" + firmware
+                + "\",\"battery\":" + battery + ",\"period\":60,\"ota\":" + (ota ? "true" : "false") + ",\"log\":[" + log + "]}";
+        }
+
+        /// <summary>The named peripherals of stubs/Plugin.BLE/peripherals.json, for RadioJson.</summary>
+        public static string Peripherals(params string[] names)
+        {
+            JsonArray all = JsonNode.Parse(File.ReadAllText(DefaultRadio)).AsArray();
+            return new JsonArray(all.Where(p => names.Contains((string)p["name"])).Select(p => p.DeepClone()).ToArray()).ToJsonString();
         }
 
         public void Dispose()

@@ -27,7 +27,7 @@ namespace Apiary.Tests
         [Fact]
         public void Update_firmware_warns_of_a_weak_battery_runs_to_OTA_Complete_and_the_rescan_shows_the_new_version()
         {
-            string radio = "[" + Sensor("WP-0001", "4E:57:01", 57, "1.05", false, 20) + "]";
+            string radio = "[" + AppRun.Sensor("WP-0001", "4E:57:01", 57, "1.05", battery: 20) + "]";
             using (AppRun app = new AppRun { RadioJson = radio }.Start("--location-granted"))
             {
                 app.WaitFor("WP-0001");
@@ -171,12 +171,12 @@ namespace Apiary.Tests
             {
                 { "W2-0009", "3.10" }, { "WH-0009", "1.20" }, { "T-0009", "5.14" }, { "DIY-0009", "1.05" }, { "OTA_5709", "1.10" }
             };
-            string radio = "[" + Sensor("W2-0009", "4E:49:09", 49, "3.05", true) + "," + Sensor("WH-0009", "4E:52:09", 52, "1.10", true)
-                + "," + Sensor("T-0009", "4E:41:09", 41, "2.80", true) + "," + Sensor("DIY-0009", "4E:58:09", 58, "1.02", false)
-                + "," + Sensor("OTA_5709", "4E:47:09", 47, "5.10", false) + "]";
+            string radio = "[" + AppRun.Sensor("W2-0009", "4E:49:09", 49, "3.05", ota: true) + "," + AppRun.Sensor("WH-0009", "4E:52:09", 52, "1.10", ota: true)
+                + "," + AppRun.Sensor("T-0009", "4E:41:09", 41, "2.80", ota: true) + "," + AppRun.Sensor("DIY-0009", "4E:58:09", 58, "1.02")
+                + "," + AppRun.Sensor("OTA_5709", "4E:47:09", 47, "5.10") + "]";
             using (new AppRun { RadioJson = radio }.Start("--location-granted"))
             {
-                List<IDevice> devices = await Scan();
+                List<IDevice> devices = await AppRun.Scan();
                 Assert.Equal(new[] { "DIY-0009", "OTA", "OTAW2", "OTAWH", "OTA_5709" }, devices.Select(d => d.Name).OrderBy(n => n, StringComparer.Ordinal));
 
                 // Each update as OTAProgressViewModel starts it; they run side by side.
@@ -284,7 +284,7 @@ namespace Apiary.Tests
         {
             using (new AppRun().Start("--location-granted"))
             {
-                IDevice hub = (await Scan()).Single(d => d.Name == "CELL-0001");
+                IDevice hub = (await AppRun.Scan()).Single(d => d.Name == "CELL-0001");
                 Radio.Remove("CELL-0001");
                 var progress = new List<string>();
                 bool completed = false;
@@ -302,12 +302,6 @@ namespace Apiary.Tests
             }
         }
 
-        private static string Sensor(string name, string id, int model, string firmware, bool ota, int battery = 90)
-        {
-            return "{\"name\": \"" + name + "\", \"id\": \"" + id + "\", \"model\": " + model + ", \"firmware\": \"" + firmware
-                + "\", \"battery\": " + battery + ", \"period\": 60, \"ota\": " + (ota ? "true" : "false") + "}";
-        }
-
         // Opens the hub's details, then pushes HubLogReadPage for it as DeviceDetailsViewModel.GrabHub does
         // (no button label leads there); changed sees every HubText change from the start.
         private static HubLogReadViewModel PushHubLogRead(AppRun app, string hub, PropertyChangedEventHandler changed)
@@ -323,22 +317,6 @@ namespace Apiary.Tests
                 Application.Current.MainPage.Navigation.PushModalAsync(new NavigationPage(page));
                 return model;
             });
-        }
-
-        private static async Task<List<IDevice>> Scan()
-        {
-            var heard = new List<IDevice>();
-            EventHandler<DeviceEventArgs> discovered = (sender, e) =>
-            {
-                lock (heard)
-                {
-                    heard.Add(e.Device);
-                }
-            };
-            CrossBluetoothLE.Current.Adapter.DeviceDiscovered += discovered;
-            await CrossBluetoothLE.Current.Adapter.StartScanningForDevicesAsync();
-            CrossBluetoothLE.Current.Adapter.DeviceDiscovered -= discovered;
-            return heard;
         }
 
         // The OTA data characteristic as UploadFile sees it: keeps every chunk written.

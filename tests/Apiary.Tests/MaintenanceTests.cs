@@ -1,19 +1,15 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.Testing;
 using Apiary.Models;
-using Apiary.Pages;
 using Apiary.Services;
 using Plugin.BLE;
 using Plugin.BLE.Abstractions;
 using Plugin.BLE.Abstractions.Contracts;
 using Plugin.BLE.Abstractions.EventArgs;
-using Xamarin.Forms;
 using Xunit;
 
 namespace Apiary.Tests
@@ -116,7 +112,7 @@ namespace Apiary.Tests
                 app.Run("tap CONTINUE");
                 app.Run("back");
                 AppRun.WaitUntil(() => ListNames().Contains("TH2-0001"), "the sensor heard again");
-                Assert.True(AppRun.Ui(() => DeviceList().Devices.First(d => d.Name == "TH2-0001").BaseModel.BatterySaver));
+                Assert.True(AppRun.Ui(() => AppRun.DeviceList().Devices.First(d => d.Name == "TH2-0001").BaseModel.BatterySaver));
             }
         }
 
@@ -157,7 +153,7 @@ namespace Apiary.Tests
         [Fact]
         public void Cancel_current_device_skips_to_the_next_and_cancel_all_ends_the_run()
         {
-            using (AppRun app = new AppRun { WithServer = true, RadioJson = Peripherals("T-0041", "T2-0001", "W2-0001") }.Start("--location-granted"))
+            using (AppRun app = new AppRun { WithServer = true, RadioJson = AppRun.Peripherals("T-0041", "T2-0001", "W2-0001") }.Start("--location-granted"))
             {
                 AppRun.WaitUntil(() => ListNames().Length == 3, "the three sensors listed");
                 string[] order = ListNames();
@@ -206,7 +202,7 @@ namespace Apiary.Tests
         [InlineData(57, "1.10")]
         public void Maintenance_commands_change_the_sensor_of_each_model_family(int model, string firmware)
         {
-            using (new AppRun { RadioJson = Sensor(model, firmware, 12) }.Start("--location-granted"))
+            using (new AppRun { RadioJson = "[" + AppRun.Sensor("S-1", "4E:00:01", model, firmware, 12) + "]" }.Start("--location-granted"))
             {
                 Peripheral sensor = Radio.Find("S-1");
                 Assert.Equal(15, Command("RATE_15").Sensor.Period);
@@ -241,7 +237,7 @@ namespace Apiary.Tests
         [Fact]
         public void A_sensor_lost_mid_download_ends_the_read_as_a_lost_connection()
         {
-            using (AppRun app = new AppRun { WithServer = true, RadioJson = Sensor(47, "5.10", 2000) }.Start("--location-granted"))
+            using (AppRun app = new AppRun { WithServer = true, RadioJson = "[" + AppRun.Sensor("S-1", "4E:00:01", 47, "5.10", 2000) + "]" }.Start("--location-granted"))
             {
                 BleRun read = Start(Seen("S-1"), "GRAB_DATA");
                 Assert.True(read.Result);
@@ -322,31 +318,9 @@ namespace Apiary.Tests
             return row;
         }
 
-        private static DeviceListPage DeviceList()
-        {
-            return (DeviceListPage)((NavigationPage)((FlyoutPage)Application.Current.MainPage).Detail).RootPage;
-        }
-
         private static string[] ListNames()
         {
-            return AppRun.Ui(() => DeviceList().Devices.Select(d => d.Name).ToArray());
-        }
-
-        // One sensor "S-1" of the model with hourly readings.
-        private static string Sensor(int model, string firmware, int readings)
-        {
-            DateTime start = new DateTime(2026, 12, 1, 0, 0, 0, DateTimeKind.Utc);
-            IEnumerable<string> log = Enumerable.Range(0, readings)
-                .Select(i => "{\"time\":\"" + start.AddHours(i).ToString("s") + "Z\",\"temperature\":" + (30 + i % 7) + ",\"humidity\":50}");
-            return "[{\"name\":\"S-1\",\"id\":\"4E:00:01\",\"model\":" + model + ",\"firmware\":\"" + firmware
-                + "\",\"battery\":80,\"period\":60,\"log\":[" + string.Join(",", log) + "]}]";
-        }
-
-        // The named peripherals of stubs/Plugin.BLE/peripherals.json.
-        private static string Peripherals(params string[] names)
-        {
-            JsonArray all = JsonNode.Parse(File.ReadAllText(Path.Combine(AppRun.RepoRoot, "stubs", "Plugin.BLE", "peripherals.json"))).AsArray();
-            return new JsonArray(all.Where(p => names.Contains((string)p["name"])).Select(p => p.DeepClone()).ToArray()).ToJsonString();
+            return AppRun.Ui(() => AppRun.DeviceList().Devices.Select(d => d.Name).ToArray());
         }
     }
 }

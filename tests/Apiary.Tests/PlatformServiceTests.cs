@@ -53,11 +53,11 @@ namespace Apiary.Tests
                 IBLEPlatformSpecificExtras extras = AppRun.Service<IBLEPlatformSpecificExtras>();
                 extras.TurnOffBluetooth();
                 Assert.Contains("bluetooth off", app.Screen);
-                Assert.Empty(await Scan());
+                Assert.Empty(await AppRun.Scan());
 
                 extras.TurnOnBluetooth();
                 Assert.Contains("bluetooth on", app.Screen);
-                Assert.Contains("T2-0001", (await Scan()).Select(d => d.Name));
+                Assert.Contains("T2-0001", (await AppRun.Scan()).Select(d => d.Name));
             }
         }
 
@@ -68,7 +68,7 @@ namespace Apiary.Tests
             {
                 IBLEPlatformSpecificExtras extras = AppRun.Service<IBLEPlatformSpecificExtras>();
                 IAdapter adapter = CrossBluetoothLE.Current.Adapter;
-                IDevice device = (await Scan()).First(d => d.Name == "T2-0001");
+                IDevice device = (await AppRun.Scan()).First(d => d.Name == "T2-0001");
                 await adapter.ConnectToDeviceAsync(device);
                 object gatt = extras.GetGatt(device);
                 Assert.IsType<BluetoothGatt>(gatt);
@@ -159,18 +159,6 @@ namespace Apiary.Tests
                 Assert.Equal(requests, Phone.PermissionRequests.Count);
                 Assert.Equal(requests == 1, app.Screen.Contains("Permission request"));
             }
-        }
-
-        // One round of advertisements heard through the app's Bluetooth adapter.
-        private static async Task<List<IDevice>> Scan()
-        {
-            List<IDevice> found = new List<IDevice>();
-            IAdapter adapter = CrossBluetoothLE.Current.Adapter;
-            System.EventHandler<Plugin.BLE.Abstractions.EventArgs.DeviceEventArgs> heard = (sender, e) => { lock (found) { found.Add(e.Device); } };
-            adapter.DeviceDiscovered += heard;
-            await adapter.StartScanningForDevicesAsync();
-            adapter.DeviceDiscovered -= heard;
-            return found;
         }
     }
 }

@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Apiary.Models;
-using Apiary.Pages;
 using Apiary.Services;
 using Apiary.Storage;
 using Apiary.ViewModels;
@@ -22,8 +19,6 @@ namespace Apiary.Tests
     // Issue 3: device list, details and syncing readings through the simulated radio and the hive-log stand-in.
     public class SyncTests
     {
-        private static readonly DateTime T0 = new DateTime(2026, 12, 12, 6, 0, 0, DateTimeKind.Utc);
-
         private const string Registered = "T2-0001";
 
         [Fact]
@@ -100,7 +95,7 @@ namespace Apiary.Tests
         [Fact]
         public void Sync_all_reads_every_sensor_in_range_and_each_row_ends_in_its_own_result()
         {
-            string radio = "[" + Sensor("T-0041", "4E:41:01", 41, "2.60", 6) + "," + Sensor("WH-0001", "4E:52:01", 52, "1.10", 5)
+            string radio = "[" + AppRun.Sensor("T-0041", "4E:41:01", 41, "2.60", 6) + "," + AppRun.Sensor("WH-0001", "4E:52:01", 52, "1.10", 5)
                 + ",{\"name\":\"CELL-0001\",\"id\":\"4E:44:01\",\"model\":44,\"firmware\":\"1.31\",\"battery\":100,\"period\":60}]";
             using (AppRun app = new AppRun { WithServer = true, RadioJson = radio }.Start("--location-granted"))
             {
@@ -132,7 +127,7 @@ namespace Apiary.Tests
         [Fact]
         public void With_remote_sync_an_offline_sync_stores_the_readings_and_a_later_start_sends_them()
         {
-            string radio = "[" + Sensor("T-0041", "4E:41:01", 41, "2.60", 8) + "]";
+            string radio = "[" + AppRun.Sensor("T-0041", "4E:41:01", 41, "2.60", 8) + "]";
             using (AppRun app = new AppRun { RadioJson = radio }.Start("--location-granted"))
             {
                 new SettingsStorageService().SaveSettings(new SettingsModel { RemoteSync = true });
@@ -171,7 +166,7 @@ namespace Apiary.Tests
         [Fact]
         public void Unregistered_device_is_synced_as_New_Device_and_an_unreachable_service_shows_Network_error()
         {
-            string radio = "[" + Sensor("TH2-0001", "4E:56:01", 56, "5.14", 6) + "]";
+            string radio = "[" + AppRun.Sensor("TH2-0001", "4E:56:01", 56, "5.14", 6) + "]";
             using (AppRun app = new AppRun { WithServer = true, RadioJson = radio }.Start("--location-granted"))
             {
                 WaitListed(app, "TH2-0001");
@@ -199,7 +194,7 @@ namespace Apiary.Tests
         [Fact]
         public void Large_log_is_posted_newest_three_first_then_in_batches_of_1000()
         {
-            string radio = "[" + Sensor("T2-0009", "4E:47:09", 47, "5.14", 2500) + "]";
+            string radio = "[" + AppRun.Sensor("T2-0009", "4E:47:09", 47, "5.14", 2500) + "]";
             using (AppRun app = new AppRun { WithServer = true, RadioJson = radio }.Start("--location-granted"))
             {
                 WaitListed(app, "T2-0009");
@@ -260,7 +255,7 @@ namespace Apiary.Tests
         public void Log_of_each_model_family_reads_back_as_the_sensor_logged_it(int model, string firmware)
         {
             // 8 readings: the 41 family reads its 8-byte records in pairs, so its log (2 marks and the readings) is even.
-            string radio = "[" + Sensor("S-" + model, "4E:" + model + ":09", model, firmware, 8) + "]";
+            string radio = "[" + AppRun.Sensor("S-" + model, "4E:" + model + ":09", model, firmware, 8) + "]";
             using (AppRun app = new AppRun { RadioJson = radio }.Start("--location-granted"))
             {
                 List<NorvoLorLogReading> read = ReadLog(app, "S-" + model);
@@ -309,7 +304,7 @@ namespace Apiary.Tests
         /// </summary>
         private static BIOUploadStorageModel Pending(string name, params int[] samples)
         {
-            var readings = samples.Select(sample => new NorvoLorLogReading { Sample = sample, Unix_Time = Unix(T0) + sample * 3600, Temperature = 90 }).ToList();
+            var readings = samples.Select(sample => new NorvoLorLogReading { Sample = sample, Unix_Time = Unix(AppRun.SensorLogStart) + sample * 3600, Temperature = 90 }).ToList();
             string json = new BIODataService().PostBIOAsync(readings, "", name, new CancellationTokenSource(0)).Result.Item1.message;
             return new BIOUploadStorageModel { Name = name, UploadJSON = json };
         }
@@ -372,40 +367,8 @@ namespace Apiary.Tests
         private static NorvoLorBaseViewModel Row(AppRun app, string name)
         {
             NorvoLorBaseViewModel row = null;
-            AppRun.WaitUntil(() => (row = AppRun.Ui(() => ListPage().Devices.FirstOrDefault(d => d.Name == name && d.DiscoveredSinceLoaded))) != null, name + " found");
+            AppRun.WaitUntil(() => (row = AppRun.Ui(() => AppRun.DeviceList().Devices.FirstOrDefault(d => d.Name == name && d.DiscoveredSinceLoaded))) != null, name + " found");
             return row;
-        }
-
-        private static DeviceListPage ListPage()
-        {
-            return (DeviceListPage)((NavigationPage)((MainPage)Application.Current.MainPage).Detail).RootPage;
-        }
-
-        /// <summary>
-        /// A sensor for the radio file logging count readings every hour from T0 (the 47 family's second reading 5 s
-        /// after the first), with changing temperature, humidity and, on scales, weights.
-        /// </summary>
-        private static string Sensor(string name, string id, int model, string firmware, int count)
-        {
-            var log = new StringBuilder();
-            bool scale = model == 43 || model == 49 || model == 57 || model == 58;
-            for (int i = 0; i < count; i++)
-            {
-                int seconds = model < 44 || i == 0 ? i * 3600 : 5 + (i - 1) * 3600;
-                log.Append(i == 0 ? "" : ",").Append(string.Format(CultureInfo.InvariantCulture,
-                    "{{\"time\":\"{0:yyyy-MM-ddTHH:mm:ssZ}\",\"temperature\":{1},\"humidity\":{2}", T0.AddSeconds(seconds), 30 + i % 50 * 0.37, 40 + i % 50));
-                if (scale)
-                {
-                    log.Append(string.Format(CultureInfo.InvariantCulture, ",\"weightL\":{0},\"weightR\":{1}", 20 + i % 9 * 0.11, 21 - i % 7 * 0.13));
-                    if (model != 43)
-                    {
-                        log.Append(string.Format(CultureInfo.InvariantCulture, ",\"weightL2\":{0},\"weightR2\":{1}", 19.5 + i % 5 * 0.07, 22.25));
-                    }
-                }
-                log.Append("}");
-            }
-            return "{\"name\":\"" + name + "\",\"id\":\"" + id + "\",\"model\":" + model + ",\"firmware\":\"" + firmware
-                + "\",\"battery\":80,\"period\":60,\"log\":[" + log + "]}";
         }
 
         private static int Unix(DateTime time)
