@@ -31,7 +31,7 @@ namespace Apiary
         }
 
         /// <summary>
-        /// Closes every modal page and shows the device list again, refreshed.
+        /// Closes every modal page and shows the device list again; it refreshes as it appears.
         /// </summary>
         public async Task ReturnToMain()
         {
@@ -41,7 +41,6 @@ namespace Apiary
             }
             Detail = _devicesPage;
             await _devicesPage.PopToRootAsync();
-            ((DeviceListPage)_devicesPage.RootPage).Refresh();
         }
     }
 }

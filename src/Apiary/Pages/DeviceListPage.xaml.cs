@@ -44,7 +44,7 @@ namespace Apiary.Pages
         /// <summary>
         /// Lists the stored devices, sends the pending uploads when online and scans again.
         /// </summary>
-        public async void Refresh()
+        private async void Refresh()
         {
             Devices.Clear();
             foreach (NorvoLorBaseModel stored in new NorvoLorDeviceStorageService().GetAll())
