@@ -128,11 +128,10 @@ namespace Apiary.Tests
         public void With_remote_sync_an_offline_sync_stores_the_readings_and_a_later_start_sends_them()
         {
             string radio = "[" + AppRun.Sensor("T-0041", "4E:41:01", 41, "2.60", 8) + "]";
-            using (AppRun app = new AppRun { RadioJson = radio }.Start("--location-granted"))
+            using (AppRun app = new AppRun { RadioJson = radio }.Start("--location-granted", "--offline"))
             {
                 new SettingsStorageService().SaveSettings(new SettingsModel { RemoteSync = true });
                 WaitListed(app, "T-0041");
-                app.Run("network off");
                 app.Run("tap T-0041");
                 app.Run("tap Sync Device");
                 string screen = app.WaitFor("Logs Stored Locally", 40);

@@ -64,11 +64,11 @@ namespace Apiary.Storage
             }
             catch (Exception ex)
             {
-                // When the table is missing it is created, but this log is dropped, and the method
-                // still returns true.
+                // When the table is missing it is created and this log is inserted into it.
                 if (ex.Message.Contains("no such table"))
                 {
                     conn.CreateTable<BIOUploadStorageModel>();
+                    conn.Insert(new BIOUploadStorageModel(dataLog));
                 }
             }
 
