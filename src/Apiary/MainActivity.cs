@@ -27,6 +27,7 @@ namespace Apiary
 
             // Hooked up before the Forms app loads, so crashes during startup also trigger the
             // restart.
+            AndroidEnvironment.UnhandledExceptionRaiser -= RaiseEvent_Restart;
             AndroidEnvironment.UnhandledExceptionRaiser += RaiseEvent_Restart;
             global::Xamarin.Forms.Forms.Init(this, bundle);
 
@@ -42,14 +43,13 @@ namespace Apiary
             int statusBarHeightId = Resources.GetIdentifier("status_bar_height", "dimen", "android");
             if (statusBarHeightId > 0)
             {
-                // The bar heights are already in pixels and are multiplied by the truncated
-                // density again, for example 63 px at density 2.625 takes 126 off the height.
-                App.ScreenHeight -= Resources.GetDimensionPixelSize(statusBarHeightId) * App.ScreenDensity;
+                // The bar heights are already in pixels, like the screen height.
+                App.ScreenHeight -= Resources.GetDimensionPixelSize(statusBarHeightId);
             }
             int navigationBarHeightId = Resources.GetIdentifier("navigation_bar_height", "dimen", "android");
             if (navigationBarHeightId > 0)
             {
-                App.ScreenHeight -= Resources.GetDimensionPixelSize(navigationBarHeightId) * App.ScreenDensity ;
+                App.ScreenHeight -= Resources.GetDimensionPixelSize(navigationBarHeightId);
             }
 
             // Request location permissions
@@ -73,7 +73,7 @@ namespace Apiary
         /// <summary>
         /// Schedules MainActivity to start again with a cleared task, then kills this process.
         /// </summary>
-        private void RaiseEvent_Restart(object sender, RaiseThrowableEventArgs e)
+        private static void RaiseEvent_Restart(object sender, RaiseThrowableEventArgs e)
         {
             string errorLogTitle = "XRestart:" + typeof(MainActivity).Name;
             try
@@ -94,9 +94,8 @@ namespace Apiary
                         int mPendingIntentId = 223344;
                         PendingIntent mPendingIntent = PendingIntent.GetActivity(context, mPendingIntentId, mStartActivity, PendingIntentFlags.CancelCurrent);
                         AlarmManager mgr = (AlarmManager)context.GetSystemService(Context.AlarmService);
-                        // The delay is added to the thread's CPU time, while an Rtc alarm expects
-                        // wall-clock milliseconds.
-                        mgr.Set(AlarmType.Rtc, Android.OS.SystemClock.CurrentThreadTimeMillis() + 100, mPendingIntent);
+                        // An Rtc alarm expects wall-clock milliseconds.
+                        mgr.Set(AlarmType.Rtc, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() + 100, mPendingIntent);
                         Android.OS.Process.KillProcess(Android.OS.Process.MyPid());
                     }
                     else

@@ -63,19 +63,6 @@ namespace Android.OS
         }
     }
 
-    public static class SystemClock
-    {
-        /// <summary>
-        /// CPU time of the calling thread (Linux: utime + stime of /proc/thread-self/stat, 100 ticks a second).
-        /// </summary>
-        public static long CurrentThreadTimeMillis()
-        {
-            string stat = File.ReadAllText("/proc/thread-self/stat");
-            string[] fields = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
-            return (long.Parse(fields[11]) + long.Parse(fields[12])) * 10;
-        }
-    }
-
     public class Vibrator : Java.Lang.Object
     {
         public void Vibrate(long milliseconds)
