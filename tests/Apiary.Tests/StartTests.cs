@@ -30,6 +30,7 @@ namespace Apiary.Tests
                 Assert.Equal(1, Phone.Starts);
                 Assert.DoesNotContain(Android.Testing.Screen.Notices, n => n.Contains("crashed"));
                 Assert.True(File.Exists(Path.Combine(app.Home, "Documents", "database.db3")), "the database is not in the app's HOME");
+                Assert.Equal(Phone.HeightPixels - Phone.StatusBarPixels - Phone.NavigationBarPixels, App.ScreenHeight);
             }
         }
 
@@ -69,7 +70,24 @@ namespace Apiary.Tests
                 app.Run("tap Mite " + mite);
                 app.WaitFor("Killed: 1");
                 app.WaitFor("Live: " + (live - 1));
+                string screen = app.Run("tap Mite " + mite); // the hit mite is gone at once
+                Assert.Contains("nothing to tap", screen);
+                Assert.Contains("Killed: 1", screen);
                 Assert.Equal(new[] { "Left Hook.mp3" }, Phone.Sounds);
+            }
+        }
+
+        [Fact]
+        public void Whack_a_mite_fits_the_board_to_the_height_of_a_page_wider_than_it()
+        {
+            using (new AppRun().Start("--location-granted"))
+            {
+                // A game of its own, so no page lays itself out again at the screen's size.
+                WhackAMiteViewModel game = AppRun.Ui(() => new WhackAMiteViewModel());
+                AppRun.Ui(() => game.LeaveWhackAMite());
+                AppRun.Ui(() => game.ImageSizeUpdated(500, 400)); // as a page's OnSizeAllocated hands it on
+                Assert.Equal(29, game.MiteHeight); // 500 / 17.5
+                Assert.Equal(14, game.TopMargin); // no spare height, half a mite
             }
         }
 

@@ -29,10 +29,10 @@ namespace Apiary.ViewModels
                 imageWidthShown = width;
             }
             miteWidth = imageWidthShown / 18.9;
-            // Same check along the other axis. Height is worked out from the width and clamped to
-            // the screen height.
+            // Height is worked out from the width. If that would be taller than the given height,
+            // the given height is used instead.
             imageHeightShown = (width / 396) * 636;
-            if (imageHeightShown > (App.ScreenHeight / App.ScreenDensity))
+            if (imageHeightShown > height)
             {
                 imageHeightShown = height;
             }
@@ -446,8 +446,8 @@ namespace Apiary.ViewModels
             }
         }
         /// <summary>
-        /// A mite is hidden by moving its stored row to 20, which is outside 1..8, so the next
-        /// placeMites call turns it off. The grid itself changes on the next timer tick, not here.
+        /// A mite is hidden by moving its stored row to 20, which is outside 1..8, so placeMites
+        /// turns it off at once.
         /// </summary>
         private async Task SmashMite(int miteNumber)
         {
@@ -473,6 +473,7 @@ namespace Apiary.ViewModels
             }
             Killed++;
             Live--;
+            placeMites(RM1, CM1, RM2, CM2, RM3, CM3, RM4, CM4);
         }
         /// <summary>
         /// Cycles tickNumber through 1..4 so that each slot is refreshed once every four ticks, or
@@ -515,9 +516,9 @@ namespace Apiary.ViewModels
             col = random.Next(1, 8);
             row = random.Next(0, chance);
             // Live counts each mite that appears, even one that replaces a slot whose mite is
-            // still showing.
+            // still showing. It is counted on the UI thread, where taps count it down.
             if (row > 0 && row < 9)
-                Live++;
+                Xamarin.Forms.Device.BeginInvokeOnMainThread(() => Live++);
             if (tickNumber == 1)
             {
                 RM1 = row;
