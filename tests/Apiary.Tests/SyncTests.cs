@@ -45,6 +45,7 @@ namespace Apiary.Tests
 
                 app.Run("tap CONTINUE");
                 AppRun.WaitUntil(() => RowOf(app.Screen, Registered).Contains("| Hive: Orchard 1 | Last upload "), "last upload listed");
+                Assert.True(DateTime.UtcNow - new NorvoLorDeviceStorageService().GetCellDevice(Registered).LastSeen < TimeSpan.FromMinutes(5), "last seen not stored");
 
                 // The next start: the synced sensor is out of range and listed from storage.
                 Radio.Remove(Registered);
@@ -224,6 +225,18 @@ namespace Apiary.Tests
                 Assert.Empty(store.GetAllLogs());
                 Assert.Equal(2, app.Server.ReadingsOf("T-0041").Count);
                 Assert.Single(app.Server.ReadingsOf("W2-0001"));
+
+                // A log queued while the upload runs is not sent and stays when every post succeeded.
+                for (int i = 0; i < 100; i++)
+                {
+                    store.AddDataLog(Pending("T-0041", 1000 + i));
+                }
+                Task<bool> upload = store.UploadToMBM();
+                AppRun.WaitUntil(() => app.Server.Posts.Count > 2, "the upload started");
+                store.AddDataLog(Pending("W2-0001", 600));
+                Assert.True(upload.Result);
+                Assert.Equal("W2-0001", Assert.Single(store.GetAllLogs()).Name);
+                Assert.True(store.UploadToMBM().Result);
 
                 // One post the service refuses keeps the whole store, including the one it took.
                 store.AddDataLog(Pending("T2-0001", 300));

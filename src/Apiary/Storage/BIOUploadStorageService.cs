@@ -64,11 +64,17 @@ namespace Apiary.Storage
             }
             catch (Exception ex)
             {
-                // When the table is missing it is created and this log is inserted into it.
+                // When the table is missing it is created and this log is inserted into it; any
+                // other failure returns false.
                 if (ex.Message.Contains("no such table"))
                 {
                     conn.CreateTable<BIOUploadStorageModel>();
                     conn.Insert(new BIOUploadStorageModel(dataLog));
+                }
+                else
+                {
+                    conn.Close();
+                    return false;
                 }
             }
 
@@ -118,6 +124,7 @@ namespace Apiary.Storage
             {
                 conn.DeleteAll<BIOUploadStorageModel>();
             }
+            conn.Close();
             return true;
         }
 
@@ -127,7 +134,7 @@ namespace Apiary.Storage
 
             BIOUploadStorageService BioJsonDB = new BIOUploadStorageService();
             // The queue is read once here, so logs added while the upload is running are not sent,
-            // yet they are cleared by the delete below.
+            // and are kept by the delete below.
             IEnumerable<BIOUploadStorageModel> testLog = BioJsonDB.GetAllLogs();
 
             //Set a return value that can be used if any of the uploads fail
@@ -162,9 +169,14 @@ namespace Apiary.Storage
             //if all sent, delete local database.
             if (allSentOK)
             { 
-                // The queue is cleared only when every post succeeded; an empty queue also counts
-                // as all sent.
-                BioJsonDB.DeleteBIOUploadTable();
+                // The logs read above are deleted only when every post succeeded; an empty queue
+                // also counts as all sent.
+                var conn = new SQLiteConnection(StorageHelper.GetDbPath(), true);
+                foreach (BIOUploadStorageModel log in testLog)
+                {
+                    conn.Delete(log);
+                }
+                conn.Close();
 
                 Console.WriteLine("all sent OK, json database deleted.");
 

@@ -69,6 +69,7 @@ namespace Apiary.Storage
             BleID = deviceModel.BleId;
             HiveName = deviceModel.HiveName;
             HiveUUID = deviceModel.HiveUUID;
+            LastSeen = DataConversionHelper.ConvertDateTime2Unix(deviceModel.LastSeen);
             // Null upload fields on the model are skipped, leaving 0 for the non-nullable columns
             // and null for the nullable ones.
             if(deviceModel.LastLocalUploadSample != null)

@@ -19,8 +19,7 @@ namespace Apiary.Storage
         public bool AddOrUpdateDevice(NorvoLorBaseModel celldv)
         {
             // Names that are empty or exactly "NorvoLor" or "2NorvoLor" are never stored; the
-            // method returns false for them and true in every other case, including when the write
-            // itself failed.
+            // method returns false for them and when the write itself failed.
             if (String.IsNullOrEmpty(celldv.Name) || celldv.Name.Equals("NorvoLor") || celldv.Name.Equals("2NorvoLor"))
                 return false;
             
@@ -48,16 +47,19 @@ namespace Apiary.Storage
             }
             catch (Exception ex)
             {
-                // When the table is missing it is created, but the device is not written on this
-                // call; only a later call will store it.
+                // When the table is missing it is created and the device is inserted into it.
                 if (ex.Message.Contains("no such table"))
                 {
                     conn.CreateTable<NorvoLorDeviceStorageModel>();
+                    conn.Insert(new NorvoLorDeviceStorageModel(celldv));
+                }
+                else
+                {
+                    conn.Close();
+                    return false;
                 }
             }
 
-            // The connection is closed on every path, because both the "no such table" case and
-            // any other exception are swallowed.
             conn.Close();
             return true;
         }
@@ -69,7 +71,7 @@ namespace Apiary.Storage
                 return null;
             
             var conn = new SQLiteConnection(StorageHelper.GetDbPath(), true);
-            if (conn.Table<NorvoLorDeviceStorageModel>() == null)
+            if (conn.GetTableInfo("NorvoLorDevices").Count == 0)
             {
                 conn.CreateTable<NorvoLorDeviceStorageModel>();
             }
@@ -140,12 +142,13 @@ namespace Apiary.Storage
         public bool DeleteNorvoLorDeviceStorageModelTable()
         {
             var conn = new SQLiteConnection(StorageHelper.GetDbPath(), true);
-            if (conn.Table<NorvoLorDeviceStorageModel>() != null)
+            if (conn.GetTableInfo("NorvoLorDevices").Count != 0)
             {
                 // This clears every row but keeps the table, and the method returns true whether
                 // or not anything was deleted.
                 conn.DeleteAll<NorvoLorDeviceStorageModel>();
             }
+            conn.Close();
             return true;
         }
         

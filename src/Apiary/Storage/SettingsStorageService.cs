@@ -111,6 +111,7 @@ namespace Apiary.Storage
 			}
 
 
+			bool saved = true;
 			try
 			{
 				//If the setting record existed, then update it
@@ -136,7 +137,9 @@ namespace Apiary.Storage
 			{
 				// A "no such column" error means the table layout is older than this model. The
 				// table is dropped and the save is run again, which builds a new table and inserts
-				// the settings as a fresh row 0. Any other saved row data is lost.
+				// the settings as a fresh row 0. Any other saved row data is lost. Any other failure
+				// returns false.
+				saved = false;
 				if (ex.Message.Contains("no such column"))
 				{
 					if (currentSetting != null)
@@ -144,14 +147,14 @@ namespace Apiary.Storage
 						conn.DropTable<SettingsStorageModel>();
 						// This recursive call opens its own connection and runs to completion
 						// before this connection is closed.
-						SaveSettings(settings);
+						saved = SaveSettings(settings);
 					}
 				}
 			}
 			
 
 			conn.Close();
-			return true;
+			return saved;
 		}
 
 		/// <summary>
