@@ -77,6 +77,11 @@ namespace Plugin.BLE
         /// Running its boot loader, waiting for a firmware image.
         /// </summary>
         public bool Ota { get; set; }
+        /// <summary>
+        /// Ends the link itself when a command reboots it (into its boot loader, or into a received image), as the
+        /// hardware does; otherwise it reboots when the phone closes the link.
+        /// </summary>
+        public bool DropsLinkOnReboot { get; set; }
         public List<Reading> Log { get; set; } = new List<Reading>();
         public List<HubRecord> Records { get; set; } = new List<HubRecord>();
 
@@ -260,6 +265,10 @@ namespace Plugin.BLE
                 else if (data[0] == 3 && _image != null && _image.Count >= 3)
                 {
                     _imageComplete = true;
+                }
+                if (DropsLinkOnReboot && (_otaRequested || _imageComplete))
+                {
+                    Drop("Device rebooting");
                 }
             }
             else if (characteristic == OtaDataChar)

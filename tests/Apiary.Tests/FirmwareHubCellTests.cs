@@ -77,6 +77,29 @@ namespace Apiary.Tests
         }
 
         [Fact]
+        public void Update_of_a_sensor_that_drops_the_link_as_it_reboots_completes_once()
+        {
+            using (AppRun app = new AppRun { WithServer = true }.Start("--location-granted"))
+            {
+                app.WaitFor("T2-0001");
+                app.Run("tap T2-0001");
+                Peripheral sensor = Radio.Find("T2-0001");
+                // As the hardware does, it ends the link itself on the mode switch and on the command after the upload.
+                sensor.DropsLinkOnReboot = true;
+                app.Run("tap Update Firmware");
+                app.Run("answer Yes");
+
+                string screen = app.WaitFor("UPDATES COMPLETE", 20);
+                Assert.Matches(@"\* T2-0001 .*\| Complete", screen);
+                // A later drop taken for the mode switch would upload again, any other would fail the update.
+                app.Run("wait 2");
+                Assert.DoesNotContain(app.Server.LogEntries, l => l.Contains("Connection Lost"));
+                Assert.False(sensor.Ota);
+                Assert.Equal("5.14", sensor.Firmware);
+            }
+        }
+
+        [Fact]
         public void Hub_log_read_lists_each_sensors_entries_and_closes_after_Hub_Sync_Complete()
         {
             TextWriter console = Console.Out;

@@ -62,7 +62,7 @@ namespace Apiary.Services
                 // This handler drives the rest of the flow. When the link drops while _step is
                 // WritingCharacteristic, the drop is treated as the device rebooting into update
                 // mode, and the upload starts. A drop at any other step cancels the update. It is
-                // detached again in taskCancelledCleanup.
+                // detached again in taskCancelledCleanup, or before the command that ends the upload.
                 CrossBluetoothLE.Current.Adapter.DeviceConnectionLost += Adapter_DeviceConnectionLost;
 
                 try
@@ -96,6 +96,7 @@ namespace Apiary.Services
                     cancellationTokenSource.Cancel();
                     _progress.Invoke(_norvoLor, "Timeout error - getting service");
                     await new BIODataService().PostLogEntryAsync(device.Name + " Timeout during data service (ota update): " + e1.Message);
+                    taskCancelledCleanup();
                     return false;
                 }
 
@@ -122,6 +123,7 @@ namespace Apiary.Services
                     cancellationTokenSource.Cancel();
                     _progress.Invoke(_norvoLor, "Timeout error - getting characteristic");
                     await new BIODataService().PostLogEntryAsync(device.Name + " Timeout during connect characteristic: " + e2.Message);
+                    taskCancelledCleanup();
                     return false;
                 }
 
@@ -154,6 +156,7 @@ namespace Apiary.Services
                 {
                     cancellationTokenSource.Cancel();
                     _progress.Invoke(_norvoLor, "Timeout error - writing characteristic");
+                    taskCancelledCleanup();
                     return false;
                 }
 
@@ -167,9 +170,12 @@ namespace Apiary.Services
                 System.Console.WriteLine("Made it to the end of the put device in OTA mode routine");
                 // The link is dropped on purpose here, and the handler is then called directly. If
                 // _step is still WritingCharacteristic, this starts reconnectAndUpload on the main
-                // thread.
+                // thread; if the device dropped the link itself, the handler already ran.
                 await CrossBluetoothLE.Current.Adapter.DisconnectDeviceAsync(device);
-                Adapter_DeviceConnectionLost(null, null);
+                if (_step == OTAStep.WritingCharacteristic)
+                {
+                    Adapter_DeviceConnectionLost(null, null);
+                }
                 System.Console.WriteLine("Made it to the end of the put device in OTA UPDATE routine");
                 
 
@@ -251,6 +257,7 @@ namespace Apiary.Services
                 {
                     if (!await this.reconnectAndUpload())
                     {
+                        taskCancelledCleanup();
                         await _completed.Invoke(_norvoLor, false, new Exception("Error reconnecting or uploading firmware"));
                     }
                 });
@@ -283,7 +290,7 @@ namespace Apiary.Services
             ICharacteristic dataChar = null;
 
             // Up to 20 connect attempts are made. Each can wait up to 30 seconds on connect and 30
-            // on each lookup. Any connect timeout ends the loop at once by being rethrown.
+            // on each lookup. A connect timeout counts as one failed attempt.
             while (device == null && connectingTryCount < 20)
             {
                 try
@@ -315,7 +322,6 @@ namespace Apiary.Services
                 catch (TimeoutException ex)
                 {
                     _progress.Invoke(_norvoLor, "Bluetooth connection timeout error");
-                    throw ex;
                 }
                 catch (Exception ex)
                 {
@@ -348,9 +354,16 @@ namespace Apiary.Services
             }
 
             // The control command 0 is sent again after reconnecting, before the data
-            // characteristic is used. This call is not wrapped, so a timeout here comes out of
-            // this method as an exception.
-            await (await otaService.GetCharacteristicAsync(OtaConstants.OtaControlCharactaristic).TimeoutAfter(TimeSpan.FromSeconds(30))).WriteAsync(new byte[] { 0 }).TimeoutAfter(TimeSpan.FromSeconds(30));
+            // characteristic is used.
+            try
+            {
+                await (await otaService.GetCharacteristicAsync(OtaConstants.OtaControlCharactaristic).TimeoutAfter(TimeSpan.FromSeconds(30))).WriteAsync(new byte[] { 0 }).TimeoutAfter(TimeSpan.FromSeconds(30));
+            }
+            catch (Exception e3)
+            {
+                _progress.Invoke(_norvoLor, "Error - writing characteristic");
+                return false;
+            }
 
             try
             {
@@ -453,7 +466,9 @@ namespace Apiary.Services
                     _step = OTAStep.WritingCharacteristic;
                     ICharacteristic otaCommandChar = await otaService.GetCharacteristicAsync(OtaConstants.OtaControlCharactaristic).TimeoutAfter(TimeSpan.FromSeconds(30));
                     // Writing 0x03 to the control characteristic follows a successful upload. Any
-                    // failure of this write counts as a failed update.
+                    // failure of this write counts as a failed update. The device reboots on it,
+                    // so the connection-lost handler is detached first.
+                    CrossBluetoothLE.Current.Adapter.DeviceConnectionLost -= Adapter_DeviceConnectionLost;
                     await otaCommandChar.WriteAsync(new byte[] { 0x03 }).TimeoutAfter(TimeSpan.FromSeconds(30));
                     Console.WriteLine(otaCommandChar.Properties);
                 }
