@@ -100,6 +100,75 @@ namespace Apiary.Tests
         }
 
         [Fact]
+        public void Update_that_fails_in_the_first_pass_is_retried_at_the_end_and_its_row_changes_on_the_UI_thread()
+        {
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(output));
+            try
+            {
+                using (AppRun app = new AppRun().Start("--location-granted"))
+                {
+                    app.WaitFor("T2-0001");
+                    app.Run("tap T2-0001");
+                    Peripheral sensor = Radio.Find("T2-0001");
+                    Radio.Remove("T2-0001");
+                    app.Run("tap Update Firmware");
+                    app.Run("answer Yes");
+                    Thread ui = AppRun.Ui(() => Thread.CurrentThread);
+                    var threads = new List<Thread>();
+                    // Progress texts over 25 characters take the row out of the list and put it back.
+                    AppRun.Ui(() => ((OTAProgressViewModel)Application.Current.MainPage.Navigation.ModalStack.Last().BindingContext).DeviceProgressList.CollectionChanged += (sender, e) =>
+                    {
+                        lock (threads)
+                        {
+                            threads.Add(Thread.CurrentThread);
+                        }
+                    });
+                    // Back in reach once the first pass has given up on it.
+                    AppRun.WaitUntil(() => output.ToString().Contains("Problem with device. Will retry at end."), "the first attempt given up", 20);
+                    sensor.InRange = true;
+
+                    string screen = app.WaitFor("[ Close ]", 20);
+                    Assert.Matches(@"\* T2-0001 .*\| Complete", screen);
+                    Assert.Equal("5.14", sensor.Firmware);
+                    lock (threads)
+                    {
+                        Assert.NotEmpty(threads);
+                        Assert.DoesNotContain(threads, t => t != ui);
+                    }
+                }
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+        }
+
+        [Fact]
+        public void Cancel_current_device_moves_on_to_the_next_device_once()
+        {
+            string radio = "[" + AppRun.Sensor("T2-0031", "4E:47:31", 47, "5.10") + "," + AppRun.Sensor("T2-0032", "4E:47:32", 47, "5.10") + "]";
+            using (AppRun app = new AppRun { RadioJson = radio }.Start("--location-granted"))
+            {
+                app.WaitFor("T2-0032");
+                // Out of reach, the first device keeps trying to connect.
+                Radio.Remove("T2-0031");
+                // The details screen updates one device; the update page takes a list.
+                AppRun.Ui(() => Application.Current.MainPage.Navigation.PushModalAsync(new OTAProgressPage(AppRun.DeviceList().Devices.OrderBy(d => d.Name).ToList())));
+                app.WaitFor("Connecting, may take 60 seconds");
+                app.Run("tap Cancel");
+                app.Run("answer Cancel current device");
+
+                string screen = app.WaitFor("UPDATES COMPLETE", 30);
+                Assert.Contains("T2-0031 | Failed", screen);
+                Assert.Contains("T2-0032 | Complete", screen);
+                Assert.Equal("5.10", Radio.Find("T2-0031").Firmware);
+                Assert.Equal("5.14", Radio.Find("T2-0032").Firmware);
+            }
+        }
+
+        [Fact]
         public void Hub_log_read_lists_each_sensors_entries_and_closes_after_Hub_Sync_Complete()
         {
             TextWriter console = Console.Out;

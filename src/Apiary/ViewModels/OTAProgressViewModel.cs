@@ -174,7 +174,9 @@ namespace Apiary.ViewModels
                 CancellationTokenSource tempTask = new CancellationTokenSource();
                 _runningTasks.Add(tempTask);
                 bool isSuccessful = await service.TriggerUpdate(device.BaseModel.BleDevice, tempTask, 0);
-                if (!isSuccessful)
+                // A device already completed (cancelled by the user, or failed through the
+                // service's callback) is not completed again.
+                if (!isSuccessful && !_deviceCompleteCalled.Contains(device.Name))
                 {
                     // A failure before the end of the main list is reported as pending retry; at
                     // or past the end it is reported as final.
@@ -226,8 +228,8 @@ namespace Apiary.ViewModels
             Console.WriteLine(message);
             if(progress != null)
             {
-                // Row update runs on a pool thread.
-                Task.Run(() => 
+                // Row update runs on the UI thread.
+                Device.BeginInvokeOnMainThread(() => 
                 {
                     progress.DownloadText = message;
                     progress.DownloadTextColor = color;
@@ -312,15 +314,15 @@ namespace Apiary.ViewModels
                     updateProgressState(device, ProgressState.Completed);
 
                 }
-                else if(!successful && !_onRetryPass)
+                else if(!successful && !_onRetryPass && !(error is UserCancelledException))
                 {                   
-                    // Failures in the first pass are queued for retry; failures during the retry
-                    // pass are only shown.
+                    // Failures in the first pass are queued for retry; a device the user cancelled
+                    // and failures during the retry pass are only shown.
                     _retryList.Add(device);
                     updateProgressState(device, ProgressState.Failed);
                     DisplayProgress(device, "will retry", ERROR_TEXT_COLOR);                                      
                 }
-                else if(!successful && _onRetryPass)
+                else if(!successful)
                 {
                     DisplayProgress(device, "Failed", ERROR_TEXT_COLOR);
                 }
@@ -343,9 +345,18 @@ namespace Apiary.ViewModels
                 }
                 else
                 {
-                    // Setting both flags here makes later failures final and changes the close
-                    // button to Close.
+                    // Past the end of the list the devices waiting for retry run one at a time;
+                    // this makes their failures final. When none is left, the close button
+                    // changes to Close.
                     _onRetryPass = true;
+                    if(_retryList.Count() > 0)
+                    {
+                        var retryDevice = _retryList.First();
+                        _retryList.Remove(retryDevice);
+                        updateProgressState(retryDevice, ProgressState.Retrying);
+                        await StartUpdateForDevice(retryDevice);
+                        return true;
+                    }
                     _completedAll = true;
                     DisplayTopProgress("UPDATES COMPLETE");
                     TopLabelText = "Update done - Press close";
