@@ -573,8 +573,8 @@ namespace Apiary.ViewModels
             catch
             {
             }
-            // These checks are not exclusive; when several match, the last one sets the version
-            // and text shown.
+            // The checks up to 52 are not exclusive; when several match, the last one sets the
+            // version and text shown. From 52 on only the first match counts, so OTAWH keeps 52.
             if (localItem.Model == 41 || localItem.Name == "OTA")
             {
                 firmwareVersion = FirmwareVersions.Latest_41_Version.ToString("0.00");
@@ -595,18 +595,18 @@ namespace Apiary.ViewModels
                 firmwareVersion = FirmwareVersions.Latest_52_Version.ToString("0.00");
                 alertText = "Are you sure?\n\nTHIS WILL CLEAR YOUR DATA LOG STORED IN THE DEVICE. \nBe sure to Sync before updating.\n\nQuestions? Visit hivelog.example.";
             }
-            if (localItem.Model == 56 || localItem.Name == "OTAWH")
+            else if (localItem.Model == 56 || localItem.Name == "OTAWH")
             {
                 firmwareVersion = FirmwareVersions.Latest_56_Version.ToString("0.00");
                 alertText = "Are you sure?\n\nThis optional update adds the Battery Saver feature for use with a NorvoLor hub device\n\nTHIS WILL CLEAR YOUR DATA LOG STORED IN THE DEVICE. \nBe sure to Sync before updating.\n\nQuestions? Visit hivelog.example.";
             }
 
-            if (localItem.Model == 57 || localItem.Name == "OTAWH")
+            else if (localItem.Model == 57 || localItem.Name == "OTAWH")
             {
                 firmwareVersion = FirmwareVersions.Latest_57_Version.ToString("0.00");
                 alertText = "Are you sure?\n\nTHIS WILL CLEAR YOUR DATA LOG STORED IN THE DEVICE. \nBe sure to Sync before updating.\n\nQuestions? Visit hivelog.example.";
             }
-            if (localItem.Model == 58 || localItem.Name == "OTAWH")
+            else if (localItem.Model == 58 || localItem.Name == "OTAWH")
             {
                 firmwareVersion = FirmwareVersions.Latest_58_Version.ToString("0.00");
                 alertText = "Are you sure?\n\nTHIS WILL CLEAR YOUR DATA LOG STORED IN THE DEVICE. \nBe sure to Sync before updating.\n\nQuestions? Visit hivelog.example.";
