@@ -344,12 +344,14 @@ namespace Apiary.Services
             {
                 _progress.Invoke(_norvoLor, "Timeout error - getting service");
                 await new BIODataService().PostLogEntryAsync(device.Name + " Timeout during data service (ota update): " + e1.Message);
+                DependencyService.Get<IBLEPlatformSpecificExtras>().CloseConnection(device);
                 return false;
             }
             catch (Exception e2)
             {
                 _progress.Invoke(_norvoLor, "Error getting ota service");
                 await new BIODataService().PostLogEntryAsync(device.Name + " Timeout during data service (ota update): " + e2.Message);
+                DependencyService.Get<IBLEPlatformSpecificExtras>().CloseConnection(device);
                 return false;
             }
 
@@ -362,6 +364,7 @@ namespace Apiary.Services
             catch (Exception e3)
             {
                 _progress.Invoke(_norvoLor, "Error - writing characteristic");
+                DependencyService.Get<IBLEPlatformSpecificExtras>().CloseConnection(device);
                 return false;
             }
 
@@ -380,6 +383,7 @@ namespace Apiary.Services
             {
                 _progress.Invoke(_norvoLor, "Timeout error - getting characteristic");
                 await new BIODataService().PostLogEntryAsync(device.Name + " Timeout during connect characteristic: " + e1.Message);
+                DependencyService.Get<IBLEPlatformSpecificExtras>().CloseConnection(device);
                 return false;
             }
             catch (Exception eNext)
@@ -387,6 +391,7 @@ namespace Apiary.Services
                 if (dataChar == null)
                 {
                     _progress.Invoke(_norvoLor, "Error - could not get OtaDataCharactaristic");
+                    DependencyService.Get<IBLEPlatformSpecificExtras>().CloseConnection(device);
                     return false;
                 }
             }
