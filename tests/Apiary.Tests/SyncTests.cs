@@ -213,6 +213,55 @@ namespace Apiary.Tests
         }
 
         [Fact]
+        public void Failed_posts_are_retried_under_their_own_device_and_the_next_sync_sends_what_the_retry_could_not()
+        {
+            // The network drops for T2-0001's oldest 1000 readings (on both passes) and T-0041's newest three (first pass).
+            string radio = "[" + AppRun.Sensor(Registered, "4E:47:01", 47, "5.10", 1010) + "," + AppRun.Sensor("T-0041", "4E:41:01", 41, "2.60", 4) + "]";
+            using (AppRun app = new AppRun { WithServer = true, RadioJson = radio }.Start("--location-granted"))
+            {
+                WaitListed(app, Registered, "T-0041");
+                Thread ui = AppRun.Ui(() => Thread.CurrentThread);
+                int offUi = 0;
+                EventHandler<ModalPushingEventArgs> dropNetwork = (sender, e) =>
+                {
+                    var progress = (ProgressViewModel)e.Modal.BindingContext;
+                    progress.DeviceProgressList.CollectionChanged += (list, change) => offUi += Thread.CurrentThread == ui ? 0 : 1;
+                    foreach (DeviceProgressViewModel row in progress.DeviceProgressList)
+                    {
+                        row.PropertyChanged += (r, a) =>
+                        {
+                            if (a.PropertyName == "UploadText" && new[] { "Sending 4 - 1003 of 1010", "Sending 4 - 1000 of 1000", "Sending 0 - 3 of 4" }.Contains(row.UploadText))
+                            {
+                                Phone.SetNetwork(false);
+                            }
+                            else if (a.PropertyName == "UploadText" && (row.UploadText == "Failed" || row.UploadText == "Error sending bulk data"))
+                            {
+                                Phone.SetNetwork(true);
+                            }
+                        };
+                    }
+                };
+                AppRun.Ui(() => Application.Current.ModalPushing += dropNetwork);
+                app.Run("tap Sync all devices");
+                string screen = app.WaitFor("[ CONTINUE ]", 90);
+                AppRun.Ui(() => Application.Current.ModalPushing -= dropNetwork);
+                Assert.Contains("T2-0001 | Orchard 1 | 100% of 1013 | Failed", screen);
+                Assert.Contains("T-0041 | Orchard 1 | 100% of 6 | Successful", screen);
+                AssertServerHolds(app.Server, "T-0041");
+                var uuids = new Dictionary<string, string> { { Registered, "0b6f3c1e-5d2a-4c1e-9a41-7f2d8e1c0047" }, { "T-0041", "0b6f3c1e-5d2a-4c1e-9a41-7f2d8e1c0041" } };
+                Assert.All(app.Server.Posts, p => Assert.Equal(uuids[(string)p["device_name"]], (string)p["device_uuid"]));
+                Assert.Equal(0, offUi);
+
+                app.Run("tap CONTINUE");
+                WaitListed(app, Registered);
+                app.Run("tap " + Registered);
+                app.Run("tap Sync Device");
+                app.WaitFor("[ CONTINUE ]", 60);
+                AssertServerHolds(app.Server, Registered);
+            }
+        }
+
+        [Fact]
         public void Pending_uploads_are_cleared_only_when_every_one_is_sent()
         {
             using (AppRun app = new AppRun { WithServer = true, RadioJson = "[]" }.Start("--location-granted"))

@@ -330,7 +330,7 @@ namespace Apiary.ViewModels
 
                     // With remote sync on, the device is read even when the info lookup failed,
                     // because readings can be stored for a later upload.
-                    if ((_deviceInfo.code == 200 && _deviceInfo.payload.uuid != null) || _remoteSync)
+                    if ((_deviceInfo != null && _deviceInfo.code == 200 && _deviceInfo.payload.uuid != null) || _remoteSync)
                     {
                         // Try to download.
                         // Yes, we should be able to talk to this device
@@ -557,9 +557,12 @@ namespace Apiary.ViewModels
                 // the same index, so the list redraws the row, likely to re-measure its height.
                 if (message.Length > 25)
                 {
-                    int removePosition = DeviceProgressList.IndexOf(progress);
-                    DeviceProgressList.Remove(progress);
-                    DeviceProgressList.Insert(removePosition, progress);
+                    Device.BeginInvokeOnMainThread(() =>
+                    {
+                        int removePosition = DeviceProgressList.IndexOf(progress);
+                        DeviceProgressList.Remove(progress);
+                        DeviceProgressList.Insert(removePosition, progress);
+                    });
 
                 }
             }
@@ -666,8 +669,8 @@ namespace Apiary.ViewModels
                             CancellationTokenSource cts = new CancellationTokenSource();
                             _runningTasks.Add(cts);
                             // Taken before the list is split. It is the last item in the original
-                            // list and is recorded as the upload point whenever any batch
-                            // succeeds.
+                            // list and is recorded as the upload point once every batch has
+                            // succeeded.
                             int mostRecentSample = logsToSend.Last().Sample;
 
                             var logsToRetry = new List<NorvoLorLogReading>();
@@ -724,7 +727,7 @@ namespace Apiary.ViewModels
                                     else
                                     {
                                         DisplayProgress(device, DataRetrevialSendStep.UploadingLastData, "Failed");
-                                        DisplayProgress(DataRetrevialSendStep.UploadingLastData, "Error sending latest data: /r" + results.Item2);
+                                        DisplayProgress(DataRetrevialSendStep.UploadingLastData, "Error sending latest data: \r\n" + results.Item2);
                                         logsToRetry.AddRange(toSend);
                                     }
                                 }
@@ -771,7 +774,7 @@ namespace Apiary.ViewModels
                                                     totalLogs.ToString());
 
                                     DisplayProgress(DataRetrevialSendStep.UploadingLastData,
-                                                    "Error sending bulk data /r" + results.Item2);
+                                                    "Error sending bulk data \r\n" + results.Item2);
                                     DisplayProgress(DataRetrevialSendStep.UploadingLastData, "Retrying");
 
                                     results = await bIODataService.PostBIOAsync(toSend, _bio_UUID, device.Name, cts);
@@ -797,7 +800,7 @@ namespace Apiary.ViewModels
                                                         "Error sending bulk data");
 
                                         DisplayProgress(DataRetrevialSendStep.UploadingLastData,
-                                            "Error sending bulk data /r" + results.Item2);
+                                            "Error sending bulk data \r\n" + results.Item2);
                                         logsToRetry.AddRange(toSend);
                                     }
                                 }
@@ -808,14 +811,17 @@ namespace Apiary.ViewModels
                                     DisplayProgress(device, DataRetrevialSendStep.UploadingLastData, "Successful", SUCCESS_TEXT_COLOR);
                                     DisplayProgress(DataRetrevialSendStep.UploadingLastData,
                                                     "Sent data successfully.");
-                                    // Any single successful batch records the newest sample, even
-                                    // if an earlier batch failed and is waiting to be retried.
-                                    device.BaseModel.LastLocalUploadSample = mostRecentSample;
+                                    // The newest sample is recorded once the last batch is sent and no
+                                    // batch failed, so the upload point never passes unsent readings.
+                                    if (logsToSend.Count() == 0 && logsToRetry.Count() == 0)
+                                    {
+                                        device.BaseModel.LastLocalUploadSample = mostRecentSample;
+                                    }
                                     device.BaseModel.LastLocalUploadTime = DateTime.UtcNow;
                                 }
 
-                                // Saves the device after every batch, so progress survives an
-                                // interruption midway through.
+                                // Saves the device after every batch; the upload point in it moves
+                                // only once the whole upload has gone through.
                                 new NorvoLorDeviceStorageService().AddOrUpdateDevice(device.BaseModel);
 
                             }
@@ -966,6 +972,7 @@ namespace Apiary.ViewModels
                         // lastTryToUpload set to true. A device that failed to read is read again.
                         if (_logsToRetry.TryGetValue(deviceToGrab.Name, out logsToResend))
                         {
+                            _deviceInfo = deviceToGrab.MyNorvolorDeviceInfo;
                             await DeviceCompleted(deviceToGrab, true, logsToResend, true, null);
                         }
                         else
