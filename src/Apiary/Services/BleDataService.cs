@@ -297,7 +297,7 @@ namespace Apiary.Services
                         {
                                 step = 7;
                                 System.Console.WriteLine(device.Name + " Step: " + step + "Power Off");
-                                commandChar.WriteAsync(new byte[] { Convert.ToByte('X') }, cancellationToken: cancellationTokenSource.Token).TimeoutAfter(TimeSpan.FromSeconds(30));
+                                await commandChar.WriteAsync(new byte[] { Convert.ToByte('X') }, cancellationToken: cancellationTokenSource.Token).TimeoutAfter(TimeSpan.FromSeconds(30));
                                 System.Threading.Thread.Sleep(2000);
                         }
                         catch (TimeoutException)
@@ -672,7 +672,7 @@ namespace Apiary.Services
 
                 }
                 await new BIODataService().PostLogEntryAsync("Adapter connection lost: " + e.ErrorMessage);
-                _completed(_norvoLor, false, null, new Exception("Connection Lost"));
+                await _completed(_norvoLor, false, null, new Exception("Connection Lost"));
             }
         }
 
@@ -832,6 +832,12 @@ namespace Apiary.Services
                     await new BIODataService().PostLogEntryAsync("Exception during log cleanup(4): " + err.Message);
                 }
             }
+            else
+            {
+                _characteristic.ValueUpdated -= Characteristic_ValueUpdated;
+                adapter.DeviceConnectionLost -= Adapter_DeviceConnectionLost;
+                adapter.DeviceDisconnected -= Adapter_DeviceDisconnected;
+            }
 
             await _completed(_norvoLor,true, ReadyToSendList, null);
         }
@@ -916,7 +922,7 @@ namespace Apiary.Services
                     humi2 = 0;
                     foreach (NorvoLorLogReading br in logList)
                     {
-                        if ((br.Humidity == 29) && (humi2 != 29))
+                        if ((br.Humidity == 29) && (humi2 != 29) && (_norvoLor.Model == NorvoLorModelView.ModelType.T2_SM))
                         {
                             for (int i = 0; i < 8; i++)
                             {
@@ -1112,7 +1118,7 @@ namespace Apiary.Services
                 }
                 else
                 {
-                    if (fulllist[i].Unix_Time < firstTimestampAfterMinWallClock)
+                    if (firstTimestampAfterMinWallClock == 0 || fulllist[i].Unix_Time < firstTimestampAfterMinWallClock)
                     {
                         firstTimestampAfterMinWallClock = fulllist[i].Unix_Time;
                     }
@@ -1241,7 +1247,7 @@ namespace Apiary.Services
                 }
                 else
                 {
-                    if (fulllist[i].Unix_Time < firstTimestampAfterMinWallClock)
+                    if (firstTimestampAfterMinWallClock == 0 || fulllist[i].Unix_Time < firstTimestampAfterMinWallClock)
                     {
                         firstTimestampAfterMinWallClock = fulllist[i].Unix_Time;
                     }
@@ -1327,7 +1333,7 @@ namespace Apiary.Services
             return (fulllist);
         }
 
-        private void ProcessDataPacket(byte[] data)
+        private async void ProcessDataPacket(byte[] data)
         {
             BLEMessageType messageType = ConvertDataPacket(data);
             if (messageType == BLEMessageType.StatusInfo)
@@ -1355,7 +1361,8 @@ namespace Apiary.Services
             else if (messageType == BLEMessageType.LogDataEnd)
             {
 
-                LogRetrievedCleanup(_allowClearFlash) ;
+                try { await LogRetrievedCleanup(_allowClearFlash); }
+                catch (Exception err) { await _completed(_norvoLor, false, null, err); }
             }
         }
         
