@@ -394,6 +394,64 @@ namespace Apiary.Tests
             }
         }
 
+        [Fact]
+        public void Wake_CELL_leaves_the_screen_answering_and_no_listener_on_the_adapter()
+        {
+            using (AppRun app = new AppRun().Start("--location-granted"))
+            {
+                app.WaitFor("CELL-0001");
+                app.Run("tap CELL-0001");
+                // The wake waits some 8 s between its steps, leaving the UI thread (which the tap waits for) free.
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                Assert.Contains("CELL-0001 | Connecting-", app.Run("tap Wake CELL"));
+                Assert.InRange(watch.ElapsedMilliseconds, 0, 2000);
+                app.WaitFor("UPDATES COMPLETE", 20);
+                Assert.Equal(1, Radio.Find("CELL-0001").CellWakes);
+                Assert.Equal(0, AdapterListeners<CellWifiService>("DeviceConnectionLost"));
+            }
+        }
+
+        [Fact]
+        public void Wake_CELL_of_a_hub_out_of_reach_fails_and_retries_on_the_UI_thread_without_ending_the_app()
+        {
+            using (AppRun app = new AppRun().Start("--location-granted"))
+            {
+                app.WaitFor("CELL-0001");
+                app.Run("tap CELL-0001");
+                Radio.Remove("CELL-0001");
+                app.Run("tap Wake CELL");
+                Thread ui = AppRun.Ui(() => Thread.CurrentThread);
+                var threads = new List<Thread>();
+                AppRun.Ui(() => ((CellWifiProgressViewModel)Application.Current.MainPage.Navigation.ModalStack.Last().BindingContext)
+                    .DeviceProgressList.CollectionChanged += (sender, e) =>
+                    {
+                        lock (threads)
+                        {
+                            threads.Add(Thread.CurrentThread);
+                        }
+                    });
+
+                // "Problem with device. Will retry at end." is long, so its row is put back in the list.
+                app.WaitFor("Sync COMPLETE");
+                app.WaitFor("CELL-0001 | Failed");
+                Assert.Equal(1, Phone.Starts);
+                lock (threads)
+                {
+                    Assert.NotEmpty(threads);
+                    Assert.All(threads, t => Assert.Same(ui, t));
+                }
+                Assert.Equal(0, AdapterListeners<CellWifiService>("DeviceConnectionLost"));
+            }
+        }
+
+        // How many handlers of the adapter's event (name) belong to a T.
+        private static int AdapterListeners<T>(string name)
+        {
+            IAdapter adapter = CrossBluetoothLE.Current.Adapter;
+            var handler = (Delegate)adapter.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(adapter);
+            return handler == null ? 0 : handler.GetInvocationList().Count(d => d.Target is T);
+        }
+
         // Opens the hub's details, then pushes HubLogReadPage for it as DeviceDetailsViewModel.GrabHub does
         // (no button label leads there); changed sees every HubText change from the start.
         private static HubLogReadViewModel PushHubLogRead(AppRun app, string hub, PropertyChangedEventHandler changed)

@@ -64,8 +64,8 @@ namespace Apiary.Services
 
                 _progress(_norvoLor, "Connecting-");
 
-                // Subscribed before connecting so a drop during any step reaches the handler; only
-                // the cancel path and the connection-lost path unsubscribe.
+                // Subscribed before connecting so a drop during any step reaches the handler; every
+                // way out of the wake unsubscribes it.
                 CrossBluetoothLE.Current.Adapter.DeviceConnectionLost += Adapter_DeviceConnectionLost;
 
                 //*********************************************************************
@@ -83,7 +83,7 @@ namespace Apiary.Services
                     await new BIODataService().PostLogEntryAsync($"{device.Name} Timeout during connect device (wake hub): {ex.Message}");
                     DependencyService.Get<IBLEPlatformSpecificExtras>().CloseConnection(device);
                     // Rethrown rather than returning false, so the caller sees the timeout; the
-                    // event subscription stays in place.
+                    // catch below removes the event subscription.
                     throw ex;
                 }
 
@@ -101,6 +101,7 @@ namespace Apiary.Services
                     cancellationTokenSource.Cancel();
                     _progress(_norvoLor, "Timeout error - getting service");
                     await new BIODataService().PostLogEntryAsync($"{device.Name} Timeout during data service (wake hub): {ex.Message}");
+                    taskCancelledCleanup();
                     return false;
                 }
 
@@ -123,13 +124,14 @@ namespace Apiary.Services
                     System.Console.WriteLine("...........................................................ConnectingCharacteristic - GetCharacteristicAsync: ");
                     _step = EnableDeviceStep.ConnectingCharacteristic;
                     wakeCommandChar = await wakeService.GetCharacteristicAsync(SetupService.InfoCharacteristicId).TimeoutAfter(TimeSpan.FromSeconds(30));
-                    Thread.Sleep(1000);
+                    await Task.Delay(1000);
                 }
                 catch (TimeoutException ex)
                 {
                     cancellationTokenSource.Cancel();
                     _progress(_norvoLor, "Timeout error - getting characteristic");
                     await new BIODataService().PostLogEntryAsync($"{device.Name} Timeout during connect characteristic: {ex.Message}");
+                    taskCancelledCleanup();
                     return false;
                 }
 
@@ -142,7 +144,7 @@ namespace Apiary.Services
                     bool refreshed = DependencyService.Get<IBLEPlatformSpecificExtras>().TryGattRefresh(_androidGatt);
                     System.Console.WriteLine("Service Refresh before reconnect: " + refreshed);
 
-                     Thread.Sleep(1000);
+                     await Task.Delay(1000);
 
                 }
                 catch (TimeoutException ex)
@@ -157,9 +159,9 @@ namespace Apiary.Services
                     System.Console.WriteLine("...........................................................WriteAsync - WriteAsync: ");
                     _step = EnableDeviceStep.WritingCharacteristic;
 
-                    // Fixed 5 s pause after the refresh, on top of the earlier sleeps; it blocks
-                    // the calling thread.
-                    Thread.Sleep(5000);
+                    // Fixed 5 s pause after the refresh, on top of the earlier pauses; it does not
+                    // block the calling thread.
+                    await Task.Delay(5000);
                     var command = new byte[] { Convert.ToByte(InfoCharacteristicCommandChars.RebootDevice) };
 
                     // **********************
@@ -169,18 +171,18 @@ namespace Apiary.Services
                     {
                         wakeCommandChar.WriteAsync(command);
                         // and allow a little time to throw exception
-                        Thread.Sleep(1000);
+                        await Task.Delay(1000);
                     }
                     else
                     {
-                        // Not awaited either, so the 10 s timeout never reaches the catch below
-                        // and the method goes on after 1 s.
-                        wakeCommandChar.WriteAsync(command).TimeoutAfter(TimeSpan.FromSeconds(10));
-                        Thread.Sleep(1000);
+                        // Awaited, so a failed write or the 10 s timeout reaches the catches below.
+                        await wakeCommandChar.WriteAsync(command).TimeoutAfter(TimeSpan.FromSeconds(10));
+                        await Task.Delay(1000);
                     }
 
 
                     DependencyService.Get<IBLEPlatformSpecificExtras>().CloseConnection(device);
+                    CrossBluetoothLE.Current.Adapter.DeviceConnectionLost -= Adapter_DeviceConnectionLost;
 
                     _completed(_norvoLor, true, null);
                     return true;
@@ -189,6 +191,7 @@ namespace Apiary.Services
                 {
                     cancellationTokenSource.Cancel();
                     _progress(_norvoLor, "Timeout error - writing characteristic");
+                    taskCancelledCleanup();
                     return false;
                 }
 
@@ -199,6 +202,11 @@ namespace Apiary.Services
                 DependencyService.Get<IBLEPlatformSpecificExtras>().CloseConnection(device);
                 taskCancelledCleanup();
                 return false;
+            }
+            catch (Exception)
+            {
+                taskCancelledCleanup();
+                throw;
             }
         }
         /// <summary>

@@ -150,7 +150,15 @@ namespace Apiary.ViewModels
                 CancellationTokenSource tSource = new CancellationTokenSource();
                 _runningTasks.Add(tSource);
 
-                var result = await service.WakeUpCell(device.BaseModel.BleDevice, tSource, 0);
+                // A wake that throws (e.g. the hub does not answer the connect) counts as failed.
+                var result = false;
+                try
+                {
+                    result = await service.WakeUpCell(device.BaseModel.BleDevice, tSource, 0);
+                }
+                catch (Exception)
+                {
+                }
 
                 if (!result)
                 {
@@ -215,9 +223,9 @@ namespace Apiary.ViewModels
             System.Console.WriteLine(message);
             if (progress != null)
             {
-                // The row is changed on a pool thread, and the collection may also be changed
-                // there when a row is re-inserted.
-                Task.Run(() =>
+                // The row and, when it is re-inserted, the bound collection are changed on the UI
+                // thread.
+                Device.BeginInvokeOnMainThread(() =>
                 {
                     
                     progress.DownloadText = message;
