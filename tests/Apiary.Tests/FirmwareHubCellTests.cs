@@ -444,6 +444,70 @@ namespace Apiary.Tests
             }
         }
 
+        [Fact]
+        public void Hub_log_page_closed_mid_read_shows_no_summary_when_the_read_ends()
+        {
+            using (AppRun app = new AppRun().Start("--location-granted"))
+            {
+                var closed = new ManualResetEventSlim();
+                HubLogReadViewModel hub = PushHubLogRead(app, "CELL-0001", (sender, e) =>
+                {
+                    // The read waits at its first packet of records until the page is closed.
+                    if (((HubLogReadViewModel)sender).HubText.Contains("index 18:"))
+                    {
+                        closed.Wait(10000);
+                    }
+                });
+
+                AppRun.WaitUntil(() => hub.HubText.Contains("index 18:"), "the read under way");
+                Assert.Contains("== Device Details ==", app.Run("tap Close"));
+                closed.Set();
+                // The last packet's progress (1%) comes after the read's completion.
+                AppRun.WaitUntil(() => hub.HubText.EndsWith(": 1%"), "the read ended");
+                Assert.False(Android.Testing.Screen.WaitFor("Hub Sync Complete", 2));
+                Assert.Contains("== Device Details ==", app.Screen);
+            }
+        }
+
+        [Fact]
+        public void Hub_log_read_that_loses_the_hub_shows_the_error_on_the_page()
+        {
+            using (AppRun app = new AppRun { WithServer = true }.Start("--location-granted"))
+            {
+                HubLogReadViewModel hub = PushHubLogRead(app, "CELL-0001", (sender, e) =>
+                {
+                    if (((HubLogReadViewModel)sender).HubText.Contains("index 18:"))
+                    {
+                        Radio.Remove("CELL-0001");
+                    }
+                });
+
+                AppRun.WaitUntil(() => hub.HubText.EndsWith("CONNECTION LOST\nConnection Lost"), "the error shown");
+                Assert.Contains("== Hub Log ==", app.Screen);
+            }
+        }
+
+        [Fact]
+        public void Hub_log_read_of_a_hub_gone_at_connect_leaves_no_listener_on_the_adapter()
+        {
+            using (AppRun app = new AppRun().Start("--location-granted"))
+            {
+                PushHubLogRead(app, "CELL-0001", (sender, e) =>
+                {
+                    // Out of reach as the read begins, so the connect fails.
+                    if (((HubLogReadViewModel)sender).HubText.EndsWith("Connecting"))
+                    {
+                        Radio.Remove("CELL-0001");
+                    }
+                });
+
+                Phone.Settle();
+                Assert.Equal(1, AdapterListeners<HubLogBleService>("DeviceConnectionLost"));
+                AppRun.WaitUntil(() => AdapterListeners<HubLogBleService>("DeviceConnectionLost") + AdapterListeners<HubLogBleService>("DeviceDisconnected") == 0,
+                    "the read's listeners removed", 5);
+            }
+        }
+
         // How many handlers of the adapter's event (name) belong to a T.
         private static int AdapterListeners<T>(string name)
         {

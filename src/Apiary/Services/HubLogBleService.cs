@@ -100,6 +100,7 @@ namespace Apiary.Services
                     await new BIODataService().PostLogEntryAsync($"{device.Name} Timeout during connect device : {ex.Message}");
                     DependencyService.Get<IBLEPlatformSpecificExtras>().CloseConnection(device);
                     Console.WriteLine($"{device.Name}   Connection Closed 1 *******************");
+                    taskCancelledCleanup();
                     return false;
                 }
 
@@ -118,6 +119,7 @@ namespace Apiary.Services
                     cancellationTokenSource.Cancel();
                     _progress(_norvoLor, DataRetrevialSendStep.ConnectingToDevice, "BleService timeout error");
                     await new BIODataService().PostLogEntryAsync($"{device.Name} Timeout during data service: {ex.Message}");
+                    taskCancelledCleanup();
                     return false;
                 }
 
@@ -135,6 +137,7 @@ namespace Apiary.Services
                     cancellationTokenSource.Cancel();
                     _progress(_norvoLor, DataRetrevialSendStep.ConnectingToDevice, "BleCharacteristic timeout error, step 3");
                     await new BIODataService().PostLogEntryAsync($"{device.Name} Timeout during connect characteristic: {ex.Message}");
+                    taskCancelledCleanup();
                     return false;
                 }
 
@@ -154,6 +157,7 @@ namespace Apiary.Services
                 {
                     cancellationTokenSource.Cancel();
                     _progress(_norvoLor, DataRetrevialSendStep.ConnectingToDevice, "BleCharacteristic timeout error, step 6");
+                    taskCancelledCleanup();
                     return false;
                 }
 
@@ -177,6 +181,8 @@ namespace Apiary.Services
                 {
                     cancellationTokenSource.Cancel();
                     _progress(_norvoLor, DataRetrevialSendStep.ConnectingToDevice, "BleCharacteristic timeout error, step 8");
+                    taskCancelledCleanup();
+                    return false;
                 }
 
                 // Watchdog for 20 s with no notification; Characteristic_ValueUpdated stops and
@@ -209,8 +215,8 @@ namespace Apiary.Services
             }
             catch (Exception ex)
             {
-                // Any other failure returns false without cleanup, leaving the adapter events
-                // subscribed.
+                // Any other failure cleans up as a cancel does, then returns false.
+                taskCancelledCleanup();
                 return false;
             }
         }
@@ -412,6 +418,8 @@ namespace Apiary.Services
             {
                 Console.WriteLine("EXCEPTION in ProcessDataPacket");
                 Console.WriteLine(ex);
+                taskCancelledCleanup();
+                _completed(_norvoLor, false, null, ex);
             }
         }
 

@@ -66,7 +66,8 @@ namespace Apiary.ViewModels
         }
         public void OnDisappearing()
         {
-
+            // The page is closed, so a read still going must not report to it.
+            cancellationToken.Cancel();
         }
 
         public Command CloseButtonClicked
@@ -85,6 +86,12 @@ namespace Apiary.ViewModels
         public async Task DeviceCompletedFromBleService(NorvoLorBaseModel norvolorModel, bool successful, Dictionary<string, IList<NorvoLorLogReading>> logsToSendByMac, Exception error)
         {
             Console.WriteLine("returned with data");
+            // A failed read stays on the page with its error; a read of a closed page shows nothing.
+            if (!successful || cancellationToken.IsCancellationRequested)
+            {
+                DisplayProgressFromBleService(norvolorModel, DataRetrevialSendStep.CancellingProgress, "\n" + error?.Message);
+                return;
+            }
             foreach (KeyValuePair<string, IList<NorvoLorLogReading>> entry in logsToSendByMac)
             {
                 Console.WriteLine(entry.Key + "  entries : " + entry.Value.Count.ToString());
