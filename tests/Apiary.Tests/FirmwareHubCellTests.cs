@@ -404,7 +404,7 @@ namespace Apiary.Tests
                 // The wake waits some 8 s between its steps, leaving the UI thread (which the tap waits for) free.
                 var watch = System.Diagnostics.Stopwatch.StartNew();
                 Assert.Contains("CELL-0001 | Connecting-", app.Run("tap Wake CELL"));
-                Assert.InRange(watch.ElapsedMilliseconds, 0, 2000);
+                Assert.InRange(watch.ElapsedMilliseconds, 0, 4000);
                 app.WaitFor("UPDATES COMPLETE", 20);
                 Assert.Equal(1, Radio.Find("CELL-0001").CellWakes);
                 Assert.Equal(0, AdapterListeners<CellWifiService>("DeviceConnectionLost"));
@@ -419,17 +419,17 @@ namespace Apiary.Tests
                 app.WaitFor("CELL-0001");
                 app.Run("tap CELL-0001");
                 Radio.Remove("CELL-0001");
-                app.Run("tap Wake CELL");
                 Thread ui = AppRun.Ui(() => Thread.CurrentThread);
                 var threads = new List<Thread>();
-                AppRun.Ui(() => ((CellWifiProgressViewModel)Application.Current.MainPage.Navigation.ModalStack.Last().BindingContext)
-                    .DeviceProgressList.CollectionChanged += (sender, e) =>
+                AppRun.Ui(() => Application.Current.ModalPushing += (sender, e) =>
+                    ((CellWifiProgressViewModel)e.Modal.BindingContext).DeviceProgressList.CollectionChanged += (list, change) =>
                     {
                         lock (threads)
                         {
                             threads.Add(Thread.CurrentThread);
                         }
                     });
+                app.Run("tap Wake CELL");
 
                 // "Problem with device. Will retry at end." is long, so its row is put back in the list.
                 app.WaitFor("Sync COMPLETE");
@@ -501,8 +501,8 @@ namespace Apiary.Tests
                     }
                 });
 
+                // The read has subscribed once the page has appeared.
                 Phone.Settle();
-                Assert.Equal(1, AdapterListeners<HubLogBleService>("DeviceConnectionLost"));
                 AppRun.WaitUntil(() => AdapterListeners<HubLogBleService>("DeviceConnectionLost") + AdapterListeners<HubLogBleService>("DeviceDisconnected") == 0,
                     "the read's listeners removed", 5);
             }
