@@ -216,7 +216,7 @@ namespace Apiary.Tests
         }
 
         [Fact]
-        public void Hub_that_stops_mid_read_ends_in_connection_lost_without_the_summary()
+        public void Hub_that_stops_mid_read_ends_in_connection_lost_with_its_error_and_without_the_summary()
         {
             using (AppRun app = new AppRun { WithServer = true }.Start("--location-granted"))
             {
@@ -231,6 +231,7 @@ namespace Apiary.Tests
 
                 app.WaitFor("CONNECTION LOST");
                 AppRun.WaitUntil(() => app.Server.LogEntries.Any(l => l.Contains("Adapter connection lost")), "the lost link logged");
+                AppRun.WaitUntil(() => hub.HubText.EndsWith("CONNECTION LOST\nConnection Lost"), "the error shown");
                 Phone.Settle();
                 Assert.DoesNotContain("Hub Sync Complete", app.Screen);
                 Assert.DoesNotContain("Cleaning Up", hub.HubText);
@@ -466,24 +467,6 @@ namespace Apiary.Tests
                 AppRun.WaitUntil(() => hub.HubText.EndsWith(": 1%"), "the read ended");
                 Assert.False(Android.Testing.Screen.WaitFor("Hub Sync Complete", 2));
                 Assert.Contains("== Device Details ==", app.Screen);
-            }
-        }
-
-        [Fact]
-        public void Hub_log_read_that_loses_the_hub_shows_the_error_on_the_page()
-        {
-            using (AppRun app = new AppRun { WithServer = true }.Start("--location-granted"))
-            {
-                HubLogReadViewModel hub = PushHubLogRead(app, "CELL-0001", (sender, e) =>
-                {
-                    if (((HubLogReadViewModel)sender).HubText.Contains("index 18:"))
-                    {
-                        Radio.Remove("CELL-0001");
-                    }
-                });
-
-                AppRun.WaitUntil(() => hub.HubText.EndsWith("CONNECTION LOST\nConnection Lost"), "the error shown");
-                Assert.Contains("== Hub Log ==", app.Screen);
             }
         }
 
