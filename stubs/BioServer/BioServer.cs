@@ -45,6 +45,11 @@ namespace HiveLog
         public string Url { get; }
 
         /// <summary>
+        /// Milliseconds a readings post waits for its answer after the readings are kept, as on a slow network.
+        /// </summary>
+        public int ReadingsAnswerDelay { get; set; }
+
+        /// <summary>
         /// Every readings body posted, in order.
         /// </summary>
         public List<JObject> Posts
@@ -130,6 +135,7 @@ namespace HiveLog
                 {
                     message = StoreReadings(ReadBody(request));
                     code = 201;
+                    System.Threading.Thread.Sleep(ReadingsAnswerDelay);
                 }
                 else if (request.HttpMethod == "POST" && path == "/api/logs")
                 {

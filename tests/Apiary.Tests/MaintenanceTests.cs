@@ -158,6 +158,8 @@ namespace Apiary.Tests
                 AppRun.WaitUntil(() => ListNames().Length == 3, "the three sensors listed");
                 string[] order = ListNames();
                 Radio.Remove(order[0]);
+                // Cancel all lands while an upload of the next sensor waits for its answer.
+                app.Server.ReadingsAnswerDelay = 3000;
                 app.Run("tap Sync all devices");
                 app.WaitFor("Connecting");
 

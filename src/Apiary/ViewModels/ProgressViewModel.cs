@@ -826,10 +826,11 @@ namespace Apiary.ViewModels
 
                             }
 
-                            // On the main pass, failed batches are kept per device for one retry.
+                            // On the main pass, failed batches are kept per device for one retry,
+                            // unless everything was cancelled meanwhile.
                             // Adding to the dictionary throws if the name is already present,
                             // which the catch below shows as an upload error.
-                            if (!_onRetryPass && logsToRetry.Count() > 0)
+                            if (!_onRetryPass && logsToRetry.Count() > 0 && !_cancellingAll)
                             {
                                 DisplayProgress(device, DataRetrevialSendStep.UploadingBulkData, "Will retry upload",
                                                 ERROR_TEXT_COLOR);
