@@ -135,7 +135,7 @@ namespace Apiary.Storage
             BIOUploadStorageService BioJsonDB = new BIOUploadStorageService();
             // The queue is read once here, so logs added while the upload is running are not sent,
             // and are kept by the delete below.
-            IEnumerable<BIOUploadStorageModel> testLog = BioJsonDB.GetAllLogs();
+            IEnumerable<BIOUploadStorageModel> pendingLogs = BioJsonDB.GetAllLogs();
 
             //Set a return value that can be used if any of the uploads fail
             bool allSentOK = true;
@@ -145,7 +145,7 @@ namespace Apiary.Storage
 
 
                 //Post each log in the local database
-                foreach (BIOUploadStorageModel log in testLog)
+                foreach (BIOUploadStorageModel log in pendingLogs)
                 {
                     string json = log.UploadJSON;
 
@@ -172,7 +172,7 @@ namespace Apiary.Storage
                 // The logs read above are deleted only when every post succeeded; an empty queue
                 // also counts as all sent.
                 var conn = new SQLiteConnection(StorageHelper.GetDbPath(), true);
-                foreach (BIOUploadStorageModel log in testLog)
+                foreach (BIOUploadStorageModel log in pendingLogs)
                 {
                     conn.Delete(log);
                 }

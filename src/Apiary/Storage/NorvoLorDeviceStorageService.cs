@@ -15,12 +15,12 @@ namespace Apiary.Storage
         /// Add or update the device if it already exists
         /// </summary>
         /// <returns><c>true</c>, if device was added, <c>false</c> otherwise.</returns>
-        /// <param name="celldv">Celldv.</param>
-        public bool AddOrUpdateDevice(NorvoLorBaseModel celldv)
+        /// <param name="deviceModel">Device model.</param>
+        public bool AddOrUpdateDevice(NorvoLorBaseModel deviceModel)
         {
             // Names that are empty or exactly "NorvoLor" or "2NorvoLor" are never stored; the
             // method returns false for them and when the write itself failed.
-            if (String.IsNullOrEmpty(celldv.Name) || celldv.Name.Equals("NorvoLor") || celldv.Name.Equals("2NorvoLor"))
+            if (String.IsNullOrEmpty(deviceModel.Name) || deviceModel.Name.Equals("NorvoLor") || deviceModel.Name.Equals("2NorvoLor"))
                 return false;
             
             var conn = new SQLiteConnection(StorageHelper.GetDbPath(), true);
@@ -30,10 +30,10 @@ namespace Apiary.Storage
             {
                 // The device name is the lookup key, so a device seen again under the same name
                 // replaces the stored row instead of adding a second one.
-                var currentDevice = conn.Table<NorvoLorDeviceStorageModel>().Where(s => s.Name.Equals(celldv.Name)).FirstOrDefault();
+                var currentDevice = conn.Table<NorvoLorDeviceStorageModel>().Where(s => s.Name.Equals(deviceModel.Name)).FirstOrDefault();
                 if (currentDevice != null)
                 {
-                    var newModel = new NorvoLorDeviceStorageModel(celldv);
+                    var newModel = new NorvoLorDeviceStorageModel(deviceModel);
                     // The new model is built from scratch, so it must take over the stored Id or
                     // Update would not match the existing row.
                     newModel.Id = currentDevice.Id;
@@ -41,7 +41,7 @@ namespace Apiary.Storage
                 }
                 else
                 {
-                    var newModel = new NorvoLorDeviceStorageModel(celldv);
+                    var newModel = new NorvoLorDeviceStorageModel(deviceModel);
                     conn.Insert(newModel);
                 }
             }
@@ -51,7 +51,7 @@ namespace Apiary.Storage
                 if (ex.Message.Contains("no such table"))
                 {
                     conn.CreateTable<NorvoLorDeviceStorageModel>();
-                    conn.Insert(new NorvoLorDeviceStorageModel(celldv));
+                    conn.Insert(new NorvoLorDeviceStorageModel(deviceModel));
                 }
                 else
                 {

@@ -131,11 +131,11 @@ namespace Apiary.ViewModels
             set { downloadtextcolor = value; }
         }
 
-        private string upldtxtcolor;
+        private string uploadtextcolor;
         public string UploadTextColor
         {
-            get { return upldtxtcolor; }
-            set { upldtxtcolor = value; }
+            get { return uploadtextcolor; }
+            set { uploadtextcolor = value; }
         }
 
     }

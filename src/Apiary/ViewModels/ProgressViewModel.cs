@@ -1002,10 +1002,10 @@ namespace Apiary.ViewModels
                 // Save JSON if any exisit
                 if (_jsonLogs.Count > 0 && _remoteSync)
                 {
-                    var sotrage = new BIOUploadStorageService();
-                    foreach (BIOUploadStorageModel storgeItem in _jsonLogs)
+                    var storage = new BIOUploadStorageService();
+                    foreach (BIOUploadStorageModel storageItem in _jsonLogs)
                     {
-                        sotrage.AddDataLog(storgeItem);
+                        storage.AddDataLog(storageItem);
                     }
                     TopLabelText = "Logs Stored Locally";
                 }
