@@ -30,7 +30,7 @@ namespace Apiary.ViewModels
         private NorvoLorBaseViewModel _norvolor;
         public string HubText { get; set; }
         
-        private CancellationTokenSource cancellationToken;
+        private CancellationTokenSource cancellationTokenSource;
 
         public HubLogReadViewModel(NorvoLorBaseViewModel norvolor)
         {
@@ -53,21 +53,21 @@ namespace Apiary.ViewModels
 
         public void OnAppearing()
         {
-            HubLogBleService readHubLog = new HubLogBleService(_norvolor.BaseModel, DisplayProgressFromBleService, DeviceCompletedFromBleService); ;
+            HubLogBleService readHubLog = new HubLogBleService(_norvolor.BaseModel, DisplayProgressFromBleService, DeviceCompletedFromBleService);
 
             // Asks for the last 24 hours: 86400 seconds is one day subtracted from the current
             // Unix time in UTC.
             int startUnixTS = DataConversionHelper.ConvertDateTime2Unix(DateTime.UtcNow) - 86400;
             // A fresh token source is created on every appearance, so each read gets its own
             // cancellation scope.
-            cancellationToken = new CancellationTokenSource();
-                readHubLog.ReadData(_norvolor.BaseModel.BleDevice, startUnixTS, cancellationToken, 0);
+            cancellationTokenSource = new CancellationTokenSource();
+                readHubLog.ReadData(_norvolor.BaseModel.BleDevice, startUnixTS, cancellationTokenSource, 0);
 
         }
         public void OnDisappearing()
         {
             // The page is closed, so a read still going must not report to it.
-            cancellationToken.Cancel();
+            cancellationTokenSource.Cancel();
         }
 
         public Command CloseButtonClicked
@@ -87,7 +87,7 @@ namespace Apiary.ViewModels
         {
             Console.WriteLine("returned with data");
             // A failed read stays on the page with its error; a read of a closed page shows nothing.
-            if (!successful || cancellationToken.IsCancellationRequested)
+            if (!successful || cancellationTokenSource.IsCancellationRequested)
             {
                 DisplayProgressFromBleService(norvolorModel, DataRetrevialSendStep.CancellingProgress, "\n" + error?.Message);
                 return;
