@@ -381,7 +381,7 @@ namespace Apiary.Services
                             step = 8;
                             System.Console.WriteLine(device.Name + " Step: " + step);
 
-                            await commandChar.WriteAsync(new byte[] { Convert.ToByte('g'), (byte)(unixNow >> 24), (byte)(unixNow >> 16), (byte)(unixNow >> 8), (byte)unixNow }); ;
+                            await commandChar.WriteAsync(new byte[] { Convert.ToByte('g'), (byte)(unixNow >> 24), (byte)(unixNow >> 16), (byte)(unixNow >> 8), (byte)unixNow });
                         }
                         catch (Exception ex)
                         {
@@ -755,28 +755,28 @@ namespace Apiary.Services
                 // Set sensor reading time
                 if (_norvoLor.SamplePeriod != null || _deviceCommand == "RATE_15" || _deviceCommand == "RATE_60")
                 {
-                    int t2 = 14;    // 3584
-                    int tMiddle2 = 3600 - (t2 * 256);
+                    int tMiddle2 = 14;    // 3584
+                    int tLower2 = 3600 - (tMiddle2 * 256);
                     if (_norvoLor.SamplePeriod != null)
                     {
-                        t2 = ((int)_norvoLor.SamplePeriod) / 256; // middle
-                        tMiddle2 = ((int)_norvoLor.SamplePeriod) - (t2 * 256); // lower
+                        tMiddle2 = ((int)_norvoLor.SamplePeriod) / 256; // middle
+                        tLower2 = ((int)_norvoLor.SamplePeriod) - (tMiddle2 * 256); // lower
                     }
                     if (_deviceCommand == "RATE_15")
                     {
-                        t2 = 3;  // 900
-                        tMiddle2 = 900 - (t2 * 256);
+                        tMiddle2 = 3;  // 900
+                        tLower2 = 900 - (tMiddle2 * 256);
                     }
                     if (_deviceCommand == "RATE_60")
                     {
-                        t2 = 14;  // 3600
-                        tMiddle2 = 3600 - (t2 * 256);
+                        tMiddle2 = 14;  // 3600
+                        tLower2 = 3600 - (tMiddle2 * 256);
                     }
 
                     try
                     {
-                        await commandChar.WriteAsync(new byte[] { Convert.ToByte('P'), (byte)tMiddle2, (byte)t2 });
-                        System.Console.WriteLine("set sample duration " + (tMiddle2 + t2 * 256));
+                        await commandChar.WriteAsync(new byte[] { Convert.ToByte('P'), (byte)tLower2, (byte)tMiddle2 });
+                        System.Console.WriteLine("set sample duration " + (tLower2 + tMiddle2 * 256));
                     }
                     catch (Exception err)
                     {
@@ -847,7 +847,7 @@ namespace Apiary.Services
 
             List<NorvoLorLogReading> returnList = new List<NorvoLorLogReading>();
 
-            int unixNow = DataConversionHelper.ConvertDateTime2Unix(DateTime.UtcNow); ;
+            int unixNow = DataConversionHelper.ConvertDateTime2Unix(DateTime.UtcNow);
 
             _characteristic = null;
             int totalCount = 0;
@@ -1016,7 +1016,7 @@ namespace Apiary.Services
 
                 }
 
-                int tempInt = Convert.ToInt32(ts2.epoch);
+                int tempInt = ts2.epoch;
                 humi2 = 0;
 
                 for (int i = 1; i < _dataLogLog.Count(); i++)
