@@ -78,8 +78,8 @@ namespace UsingDependencyService.Droid
 		{
 			try
 			{
-				var gatt = (Device)device;
-				var gattSpecifics = typeof(Device).GetField("_gatt", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(gatt);
+				var androidDevice = (Device)device;
+				var gattSpecifics = typeof(Device).GetField("_gatt", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(androidDevice);
 				if (gattSpecifics != null)
 				{
 					var BTGatt = (BluetoothGatt)gattSpecifics;
@@ -113,8 +113,8 @@ namespace UsingDependencyService.Droid
 		{
 			try
 			{
-				var gatt = (Device)device;
-				var gattSpecifics = typeof(Device).GetField("_gatt", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(gatt);
+				var androidDevice = (Device)device;
+				var gattSpecifics = typeof(Device).GetField("_gatt", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(androidDevice);
 				if (gattSpecifics != null)
 				{
 					var BTGatt = (BluetoothGatt)gattSpecifics;
