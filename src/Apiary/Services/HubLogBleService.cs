@@ -359,10 +359,11 @@ namespace Apiary.Services
 
             await _completed(_norvoLor, true, deviceEntryLogsDictionary, null);
         }
-        void ProcessDataPacket(byte[] data)
+        async void ProcessDataPacket(byte[] data)
         {
             try
             {
+                Task cleanup = Task.CompletedTask;
                 // Packet type is the first byte: 64 starts a transfer, 79 carries data, 128 is the
                 // last data packet and ends the transfer.
                 byte code = data[0];
@@ -400,9 +401,9 @@ namespace Apiary.Services
                         Console.WriteLine("Done and off by " + (length - byteIndex));
                     }
                     ParseByteArray(logBytes);
-                    // Not awaited, so ProcessDataPacket returns before the completion callback
-                    // runs and its exceptions are not caught by the surrounding try.
-                    LogRetrievedCleanup();
+                    // Awaited after the progress below, so a failure of the cleanup or of the
+                    // completion callback reaches the catch and ends the read as failed.
+                    cleanup = LogRetrievedCleanup();
                 }
                 if (length > 0)
                 {
@@ -412,6 +413,7 @@ namespace Apiary.Services
 
                     _progress(_norvoLor, DataRetrevialSendStep.DownloadingLog, "Length " + length + ", index " + byteIndex + ": " + progress);
                 }
+                await cleanup;
 
             }
             catch (Exception ex)
