@@ -446,6 +446,27 @@ namespace Apiary.Tests
         }
 
         [Fact]
+        public void Wake_CELL_of_a_hub_lost_mid_wake_is_completed_once_and_retried_once()
+        {
+            string radio = "[" + AppRun.Sensor("CELL-0031", "4E:44:31", 44, "1.31") + "," + AppRun.Sensor("CELL-0032", "4E:44:32", 44, "1.31") + "]";
+            using (AppRun app = new AppRun { RadioJson = radio, WithServer = true }.Start("--location-granted"))
+            {
+                app.WaitFor("CELL-0032");
+                AppRun.Ui(() => Application.Current.MainPage.Navigation.PushModalAsync(new CellWifiProgressPage(AppRun.DeviceList().Devices.OrderBy(d => d.Name).ToList())));
+                // The first hub goes out of range in the pauses between its lookups and its write.
+                AppRun.WaitUntil(() => AppRun.Ui(() => CrossBluetoothLE.Current.Adapter.ConnectedDevices.Any(d => d.Name == "CELL-0031")), "the first hub connected");
+                Radio.Remove("CELL-0031");
+
+                AppRun.WaitUntil(() => app.Server.LogEntries.Any(l => l.StartsWith("Firmware updates finished")), "the run to end", 40);
+                Thread.Sleep(3000);
+                Assert.Single(app.Server.LogEntries, l => l.StartsWith("Firmware updates finished"));
+                string screen = app.Screen;
+                Assert.Contains("CELL-0031 | Failed", screen);
+                Assert.Contains("CELL-0032 | Complete", screen);
+            }
+        }
+
+        [Fact]
         public void Hub_log_page_closed_mid_read_shows_no_summary_when_the_read_ends()
         {
             using (AppRun app = new AppRun().Start("--location-granted"))

@@ -160,7 +160,9 @@ namespace Apiary.ViewModels
                 {
                 }
 
-                if (!result)
+                // A device already completed (cancelled by the user, or failed through the
+                // service's callback) is not completed again.
+                if (!result && !_deviceCompleteCalled.Contains(device.Name))
                 {
                     // While _currentIndex is still inside the first-pass list, a failure is
                     // reported as one that will be retried. Once past the end, this is the retry
