@@ -78,7 +78,7 @@ namespace Apiary.Tests
         }
 
         [Fact]
-        public void Whack_a_mite_fits_the_board_to_the_height_of_a_page_wider_than_it()
+        public void Whack_a_mite_fits_the_board_to_a_page_wider_or_taller_than_it()
         {
             using (new AppRun().Start("--location-granted"))
             {
@@ -88,6 +88,9 @@ namespace Apiary.Tests
                 AppRun.Ui(() => game.ImageSizeUpdated(500, 400)); // as a page's OnSizeAllocated hands it on
                 Assert.Equal(29, game.MiteHeight); // 500 / 17.5
                 Assert.Equal(14, game.TopMargin); // no spare height, half a mite
+                AppRun.Ui(() => game.ImageSizeUpdated(800, 400)); // a page taller than it
+                Assert.Equal(21, game.MiteWidth); // 400 / 18.9
+                Assert.Equal(11, game.LeftMargin); // no spare width, half a mite
             }
         }
 

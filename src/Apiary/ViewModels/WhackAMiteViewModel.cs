@@ -22,9 +22,9 @@ namespace Apiary.ViewModels
             double imageHeightShown = 0;
             double miteHeight = 0;
             // Width is worked out from the height at the image's aspect ratio. If that would be
-            // wider than the screen in device-independent units, the given width is used instead.
+            // wider than the given width, the given width is used instead.
             imageWidthShown = ((height / 636) * 396);
-            if (imageWidthShown > (App.ScreenWidth / App.ScreenDensity))
+            if (imageWidthShown > width)
             {
                 imageWidthShown = width;
             }
