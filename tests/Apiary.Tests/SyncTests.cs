@@ -182,6 +182,7 @@ namespace Apiary.Tests
                 Assert.All(app.Server.Posts, p => Assert.Equal("", (string)p["device_uuid"]));
 
                 app.Run("tap CONTINUE");
+                app.WaitFor("TH2-0001 | Model 56  Firmware 5.14  Battery 80%"); // heard again, not only its stored row
                 app.Server.Stop();
                 app.Run("tap TH2-0001");
                 app.Run("tap Sync Device");
@@ -253,7 +254,7 @@ namespace Apiary.Tests
                 Assert.Equal(0, offUi);
 
                 app.Run("tap CONTINUE");
-                WaitListed(app, Registered);
+                app.WaitFor(Registered + " | Model 47  Firmware 5.10  Battery 80%"); // heard again, not only its stored row
                 app.Run("tap " + Registered);
                 app.Run("tap Sync Device");
                 app.WaitFor("[ CONTINUE ]", 60);
