@@ -112,8 +112,8 @@ namespace Apiary.ViewModels
             _MiteTimer = new System.Timers.Timer(400);
             _MiteTimer.Elapsed += TimerElapsed;
             _MiteTimer.Start();
-            double screenheight = Convert.ToDouble(App.ScreenHeight / App.ScreenDensity);
-            double screenwidth = Convert.ToDouble(App.ScreenWidth / App.ScreenDensity);
+            double screenheight = App.ScreenHeight / App.ScreenDensity;
+            double screenwidth = App.ScreenWidth / App.ScreenDensity;
             System.Console.WriteLine("screen? height: " + screenheight.ToString());
             System.Console.WriteLine("screen? width: " + screenwidth.ToString());
         }
@@ -121,24 +121,24 @@ namespace Apiary.ViewModels
         //Function takes a row and col for each mite and sets its grid row and column, hiding mites that are out of range
         private void placeMites(int r1, int c1, int r2, int c2, int r3, int c3, int r4, int c4)
         {
-            int f = 1;
-            int i = -1;
-            int min = 1;
-            int maxCol = 8;
+            int rowOffset = 1;
+            int colOffset = -1;
             int minRow = 1;
+            int maxCol = 8;
+            int minCol = 1;
             int maxRow = 8;
 
 
-            if (r1 >= min && r1 <= maxRow && c1 >= minRow && c1 <= maxCol)
+            if (r1 >= minRow && r1 <= maxRow && c1 >= minCol && c1 <= maxCol)
             {
-                RowM1 = r1 + f;
+                RowM1 = r1 + rowOffset;
                 if (r1 % 2 != 0)
                 {
-                    ColM1 = c1 * 2 + i;
+                    ColM1 = c1 * 2 + colOffset;
                 }
                 else
                 {
-                    ColM1 = c1 * 2 + i + 1;
+                    ColM1 = c1 * 2 + colOffset + 1;
                 }
                 EnM1 = true;
             }
@@ -146,16 +146,16 @@ namespace Apiary.ViewModels
             {
                 EnM1 = false;
             }
-            if (r2 >= min && r2 <= maxRow && c2 >= minRow && c2 <= maxCol)
+            if (r2 >= minRow && r2 <= maxRow && c2 >= minCol && c2 <= maxCol)
             {
-                RowM2 = r2 + f;
+                RowM2 = r2 + rowOffset;
                 if (r2 % 2 != 0)
                 {
-                    ColM2 = c2 * 2 + i;
+                    ColM2 = c2 * 2 + colOffset;
                 }
                 else
                 {
-                    ColM2 = c2 * 2 + i + 1;
+                    ColM2 = c2 * 2 + colOffset + 1;
                 }
                 EnM2 = true;
             }
@@ -163,16 +163,16 @@ namespace Apiary.ViewModels
             {
                 EnM2 = false;
             }
-            if (r3 >= min && r3 <= maxRow && c3 >= minRow && c3 <= maxCol)
+            if (r3 >= minRow && r3 <= maxRow && c3 >= minCol && c3 <= maxCol)
             {
-                RowM3 = r3 + f;
+                RowM3 = r3 + rowOffset;
                 if (r3 % 2 != 0)
                 {
-                    ColM3 = c3 * 2 + i;
+                    ColM3 = c3 * 2 + colOffset;
                 }
                 else
                 {
-                    ColM3 = c3 * 2 + i + 1;
+                    ColM3 = c3 * 2 + colOffset + 1;
                 }
                 EnM3 = true;
             }
@@ -180,16 +180,16 @@ namespace Apiary.ViewModels
             {
                 EnM3 = false;
             }
-            if (r4 >= min && r4 <= maxRow && c4 >= minRow && c4 <= maxCol)
+            if (r4 >= minRow && r4 <= maxRow && c4 >= minCol && c4 <= maxCol)
             {
-                RowM4 = r4 + f;
+                RowM4 = r4 + rowOffset;
                 if (r4 % 2 != 0)
                 {
-                    ColM4 = c4 * 2 + i;
+                    ColM4 = c4 * 2 + colOffset;
                 }
                 else
                 {
-                    ColM4 = c4 * 2 + i + 1;
+                    ColM4 = c4 * 2 + colOffset + 1;
                 }
                 EnM4 = true;
             }
