@@ -403,16 +403,16 @@ namespace Apiary.ViewModels
             {
                 startSample = 8000;
             }
-            CancellationTokenSource cancelToken = new CancellationTokenSource();
+            CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
             // Registered so that cancelling the current device or all devices can stop this read.
-            _runningTasks.Add(cancelToken);
+            _runningTasks.Add(cancellationTokenSource);
             if ((new SettingsStorageService().GetSettings()).ConnectionTest)
             {
                 // When connection test mode is on, the device's flash is never cleared, and this
                 // applies to the rest of the session.
                 _allowClearFlash = false;
             }
-            var downloadResult = await bleDataService.ReadData(device.BaseModel.BleDevice, startSample, sample - startSample, _allowClearFlash, _deviceCommand, cancelToken, 0);
+            var downloadResult = await bleDataService.ReadData(device.BaseModel.BleDevice, startSample, sample - startSample, _allowClearFlash, _deviceCommand, cancellationTokenSource, 0);
             // A false result with no cancel pending counts as a failure. _currentIndex is still
             // below the count on the main pass and past it on the retry pass, which picks the
             // message shown.
@@ -454,26 +454,23 @@ namespace Apiary.ViewModels
         /// </summary>
         public void DisplayProgressFromBleService(NorvoLorModelView norvoLorModel, DataRetrevialSendStep step, string message)
         {
-            var deviceViewModel
-                = _devicesToSend.Where(x => x.Name == norvoLorModel.Name).FirstOrDefault();
-
             if (!_deviceCompleteCalled.Contains(norvoLorModel.Name))
             {
-                var displayPos = DeviceProgressList.Where(x => x.Name == norvoLorModel.Name).FirstOrDefault();
-                DisplayProgressOnView(displayPos, step, message);
+                var deviceProgress = DeviceProgressList.Where(x => x.Name == norvoLorModel.Name).FirstOrDefault();
+                DisplayProgressOnView(deviceProgress, step, message);
             }
 
             if (_allowClearFlash)
             {
-                var displayPos = DeviceProgressList.Where(x => x.Name == norvoLorModel.Name).FirstOrDefault();
-                DisplayProgressOnView(displayPos, step, message);
+                var deviceProgress = DeviceProgressList.Where(x => x.Name == norvoLorModel.Name).FirstOrDefault();
+                DisplayProgressOnView(deviceProgress, step, message);
             }
         }
 
         public void DisplayProgress(NorvoLorBaseViewModel norvoLorModel, DataRetrevialSendStep step, string message, string color = "black")
         {
-            var displayPos = DeviceProgressList.Where(x => x.Name == norvoLorModel.Name).FirstOrDefault();
-            DisplayProgressOnView(displayPos, step, message, color);
+            var deviceProgress = DeviceProgressList.Where(x => x.Name == norvoLorModel.Name).FirstOrDefault();
+            DisplayProgressOnView(deviceProgress, step, message, color);
         }
 
 
@@ -504,16 +501,16 @@ namespace Apiary.ViewModels
                     {
                         // Turns the fraction into a whole percent clamped to 0..100. For example,
                         // 0.456 becomes 45 and 1.2 becomes 100.
-                        int newDD = (int)(percent * 100);
-                        if (newDD < 0)
+                        int wholePercent = (int)(percent * 100);
+                        if (wholePercent < 0)
                         {
-                            newDD = 0;
+                            wholePercent = 0;
                         }
-                        if (newDD > 100)
+                        if (wholePercent > 100)
                         {
-                            newDD = 100;
+                            wholePercent = 100;
                         }
-                        progress.DownloadText = newDD.ToString() + "% of " + progress.SamplesToUpload.ToString();
+                        progress.DownloadText = wholePercent.ToString() + "% of " + progress.SamplesToUpload.ToString();
                     }
                     else
                     {
@@ -664,7 +661,7 @@ namespace Apiary.ViewModels
                         {
                             DisplayProgress(device, DataRetrevialSendStep.UploadingLastData, "Sending");
                             DisplayProgress(DataRetrevialSendStep.UploadingLastData, "Sending data to MyNorvoLor.com.");
-                            var bIODataService = new BIODataService();
+                            var bioDataService = new BIODataService();
 
                             CancellationTokenSource cts = new CancellationTokenSource();
                             _runningTasks.Add(cts);
@@ -677,10 +674,10 @@ namespace Apiary.ViewModels
 
                             var totalLogs = logsToSend.Count();
 
-                            String _bio_UUID = "";
+                            String bioUuid = "";
                             if (_deviceInfo != null && _deviceInfo.payload != null && !String.IsNullOrEmpty(_deviceInfo.payload.uuid))
                             {
-                                _bio_UUID = _deviceInfo.payload.uuid;
+                                bioUuid = _deviceInfo.payload.uuid;
                             }
 
                             device.BaseModel.remote_data_stored = false;
@@ -695,7 +692,7 @@ namespace Apiary.ViewModels
                                 Console.WriteLine("Sending 0 - 3 of " + totalLogs.ToString());
                                 int startOfLastThreeEntries = logsToSend.Count() - 3;
                                 List<NorvoLorLogReading> toSend = logsToSend.GetRange(startOfLastThreeEntries, 3);
-                                var results = await bIODataService.PostBIOAsync(toSend, _bio_UUID, device.Name, cts);
+                                var results = await bioDataService.PostBIOAsync(toSend, bioUuid, device.Name, cts);
                                 if (results.Item1.code == 200 || results.Item1.code == 201)
                                 {
                                     DisplayProgress(device, DataRetrevialSendStep.UploadingLastData,
@@ -705,7 +702,7 @@ namespace Apiary.ViewModels
                                 else
                                 {
                                     DisplayProgress(device, DataRetrevialSendStep.UploadingLastData, "Retrying");
-                                    results = await bIODataService.PostBIOAsync(toSend, _bio_UUID, device.Name, cts);
+                                    results = await bioDataService.PostBIOAsync(toSend, bioUuid, device.Name, cts);
                                     // Results are stored locally only on the final upload attempt
                                     // and only when the response text contains "error". Either way
                                     // the batch is also queued in logsToRetry if it did not
@@ -760,7 +757,7 @@ namespace Apiary.ViewModels
 
                                 bool success = false;
 
-                                var results = await bIODataService.PostBIOAsync(toSend, _bio_UUID, device.Name, cts);
+                                var results = await bioDataService.PostBIOAsync(toSend, bioUuid, device.Name, cts);
                                 if (results.Item1.code == 200 || results.Item1.code == 201)
                                 {
                                     success = true;
@@ -777,7 +774,7 @@ namespace Apiary.ViewModels
                                                     "Error sending bulk data \r\n" + results.Item2);
                                     DisplayProgress(DataRetrevialSendStep.UploadingLastData, "Retrying");
 
-                                    results = await bIODataService.PostBIOAsync(toSend, _bio_UUID, device.Name, cts);
+                                    results = await bioDataService.PostBIOAsync(toSend, bioUuid, device.Name, cts);
 
                                     if ((results.Item2.Contains("error") | results.Item2.Contains("Exception")) && lastTryToUpload)
                                     {
@@ -968,7 +965,7 @@ namespace Apiary.ViewModels
                         _currentlyRetryingDevice = deviceToGrab;
                         DisplayProgress(DataRetrevialSendStep.BeforeStart,
                                         "Retrying errored device, " + _retryList.Count() + " more after this.");
-                        List<NorvoLorLogReading> logsToResend = new List<NorvoLorLogReading>();
+                        List<NorvoLorLogReading> logsToResend;
                         // A device that failed only on upload resends its saved readings with
                         // lastTryToUpload set to true. A device that failed to read is read again.
                         if (_logsToRetry.TryGetValue(deviceToGrab.Name, out logsToResend))
