@@ -196,7 +196,6 @@ namespace Apiary.ViewModels
             // Looks up by Name, so it returns null if the service reports a name that was not in
             // the selection.
             var device = _devicesToUpdate.Where(x => x.Name == norvoLorModel.Name).FirstOrDefault();
-            var disPlayProg = DeviceProgressList.Where(x => x.Name == norvoLorModel.Name).FirstOrDefault();
 
             //if defice complete called, don't do this (avoid race conditions)
             if (!_deviceCompleteCalled.Contains(norvoLorModel.Name))
@@ -211,9 +210,9 @@ namespace Apiary.ViewModels
             if (color == null)
                 color = App.GetColorHex("progressTextNormal");
 
-            var disPlayProg = DeviceProgressList.Where(x => x.Name == norvoLorModel.Name).FirstOrDefault();
+            var deviceProgress = DeviceProgressList.Where(x => x.Name == norvoLorModel.Name).FirstOrDefault();
 
-            DisplayProgressOnView(disPlayProg, message, color);
+            DisplayProgressOnView(deviceProgress, message, color);
         }
 
         /// <summary> Displays the message in the specified ViewComponent </summary>

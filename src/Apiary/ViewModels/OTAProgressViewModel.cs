@@ -166,14 +166,14 @@ namespace Apiary.ViewModels
         async void runUpdateInBleService(NorvoLorBaseViewModel device)
         {  
             Console.WriteLine("runUpdateInBleService");
-            NorvoLorModelView reading = new NorvoLorModelView(device.BaseModel.BleDevice, device.BaseModel.Name);
-            OtaUpdateService service = new OtaUpdateService(reading, DisplayProgressFromBleService, DeviceCompletedFromOTAService);
+            NorvoLorModelView norvoLor = new NorvoLorModelView(device.BaseModel.BleDevice, device.BaseModel.Name);
+            OtaUpdateService service = new OtaUpdateService(norvoLor, DisplayProgressFromBleService, DeviceCompletedFromOTAService);
             Device.BeginInvokeOnMainThread(async () =>
             {
                 // Each attempt gets its own token so the cancel options can stop it.
-                CancellationTokenSource tempTask = new CancellationTokenSource();
-                _runningTasks.Add(tempTask);
-                bool isSuccessful = await service.TriggerUpdate(device.BaseModel.BleDevice, tempTask, 0);
+                CancellationTokenSource tokenSource = new CancellationTokenSource();
+                _runningTasks.Add(tokenSource);
+                bool isSuccessful = await service.TriggerUpdate(device.BaseModel.BleDevice, tokenSource, 0);
                 // A device already completed (cancelled by the user, or failed through the
                 // service's callback) is not completed again.
                 if (!isSuccessful && !_deviceCompleteCalled.Contains(device.Name))
@@ -212,7 +212,6 @@ namespace Apiary.ViewModels
             }
             else
             {
-                var deviceProg = DeviceProgressList.Where(x => x.Name == norvoLorModel.Name).FirstOrDefault();
                 DisplayProgress(norvoLor, message, "black");
             }
         }
