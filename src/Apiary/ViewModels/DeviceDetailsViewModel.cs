@@ -555,7 +555,7 @@ namespace Apiary.ViewModels
             string firmwareVersion = "";
             string alertText = "";
 
-            int _batteryLevel = 100;
+            int batteryLevel = 100;
             try
             {
                 // Battery text may carry a "B" prefix and one more character before the number; if
@@ -563,11 +563,11 @@ namespace Apiary.ViewModels
                 if (localItem.Battery.Substring(0, 1) == "B" && localItem.Battery.Length > 2)
                 {
 
-                    _batteryLevel = Convert.ToInt16(localItem.Battery.Substring(2));
+                    batteryLevel = Convert.ToInt16(localItem.Battery.Substring(2));
                 }
                 else
                 {
-                    _batteryLevel = Convert.ToInt16(localItem.Battery);
+                    batteryLevel = Convert.ToInt16(localItem.Battery);
                 }
             }
             catch
@@ -622,7 +622,7 @@ namespace Apiary.ViewModels
                 {
                     // Devices already in OTA mode or on 1.00 firmware skip the low-battery prompt,
                     // since their reported level is not used.
-                    if (_batteryLevel < 25 && !(localItem.Name == "OTA" || localItem.Name == "OTAW2" || localItem.Name == "OTAWH" || localItem.Firmware == "1.00"))
+                    if (batteryLevel < 25 && !(localItem.Name == "OTA" || localItem.Name == "OTAW2" || localItem.Name == "OTAWH" || localItem.Firmware == "1.00"))
                     {
                         if (!await Application.Current.MainPage.DisplayAlert("Battery Low", "The device battery level is low. We recommend replacment before updating.", "Yes, update now.", "NO. STOP."))
                         {
