@@ -174,7 +174,7 @@ namespace Apiary.Services
 
                     // Command 162 followed by the start timestamp as 4 big-endian bytes; timestamp
                     // was forced to 0 just above, so the parameter has no effect here.
-                    var command = new byte[] { Convert.ToByte(162), (byte)(fromTimestamp >> 24), (byte)(fromTimestamp >> 16), (byte)(fromTimestamp >> 8), (byte)fromTimestamp };
+                    var command = new byte[] { 162, (byte)(fromTimestamp >> 24), (byte)(fromTimestamp >> 16), (byte)(fromTimestamp >> 8), (byte)fromTimestamp };
                     await _commandCharSpp.WriteAsync(command);
                 }
                 catch (Exception ex)
@@ -190,9 +190,8 @@ namespace Apiary.Services
                 _anyLogDataTimer = new System.Timers.Timer(20000);
                 _anyLogDataTimer.Elapsed += async (sender, e) =>
                 {
-                    // True only when no entries are parsed and no log bytes are buffered; the
-                    // first Count test is implied by the second.
-                    if (_logEntries.Count() <= 1 && _logEntries.Count() <= 0 && (logBytes == null || logBytes.Length == 0))
+                    // True only when no entries are parsed and no log bytes are buffered.
+                    if (_logEntries.Count() <= 0 && (logBytes == null || logBytes.Length == 0))
                     {
                         _progress(_norvoLor, DataRetrevialSendStep.CancellingProgress, "Cancelled");
                         taskCancelledCleanup();
@@ -461,10 +460,10 @@ namespace Apiary.Services
 
             // Each reading is a fixed 30-byte record. A trailing partial record is still handed to
             // NorvoLorLogReading with fewer bytes, e.g. 65 bytes give records of 30, 30 and 5.
-            int logSize = 30;
-            for (int i = 0; i < log.Length; i += logSize)
+            int recordSize = 30;
+            for (int i = 0; i < log.Length; i += recordSize)
             {
-                var newEntry = new NorvoLorLogReading(log.Skip(i).Take(logSize).ToArray());
+                var newEntry = new NorvoLorLogReading(log.Skip(i).Take(recordSize).ToArray());
                 _logEntries.Add(newEntry);
                 string b = " B:" + newEntry.Battery;
                 Console.WriteLine(newEntry.UUID + " " + newEntry.Unix_Time.ToString() + b);
@@ -481,11 +480,9 @@ namespace Apiary.Services
                          group e by e.UUID;
             foreach (var g in groups)
             {
-                var key = g.Key;
-                var allLogEntriesForDevice = g.ToList();
                 // Add cannot throw on a duplicate key because each UUID appears once after
                 // grouping.
-                allDeviceEntryLogsDictionary.Add(key, allLogEntriesForDevice.ToList());
+                allDeviceEntryLogsDictionary.Add(g.Key, g.ToList());
             }
             return allDeviceEntryLogsDictionary;
         }
