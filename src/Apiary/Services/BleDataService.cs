@@ -317,7 +317,7 @@ namespace Apiary.Services
                         {
                                 step = 7;
                                 System.Console.WriteLine(device.Name + " Step: " + step + "Battery Saver Mode");
-                                await commandChar.WriteAsync(new byte[] { Convert.ToByte(0x88), 0x94, 0x02 });
+                                await commandChar.WriteAsync(new byte[] { 0x88, 0x94, 0x02 });
                                  
                                 System.Threading.Thread.Sleep(1000);
                         }

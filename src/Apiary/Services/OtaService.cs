@@ -418,8 +418,6 @@ namespace Apiary.Services
                     otaFirmwareFile = FirmwareVersions.Latest_57_OTA_Filename;
                 if (this._norvoLor.Model == NorvoLorModelView.ModelType.DIY)
                     otaFirmwareFile = FirmwareVersions.Latest_58_OTA_Filename;
-                if (this._norvoLor.Model == NorvoLorModelView.ModelType.WH)
-                    otaFirmwareFile = FirmwareVersions.Latest_52_OTA_Filename;
                 if (_norvoLor.BleDevice.Name.Length > 3)
                 {
                     if (this._norvoLor.BleDevice.Name == "OTAW2")
@@ -568,7 +566,7 @@ namespace Apiary.Services
                 if (dataChar != null)
                 {
                     int fileIndex = 0;
-                    int progress = 0;
+                    int chunkCount = 0;
                     while (fileIndex < fileBytes.Length)
                     {
                         // Chunks are 20 bytes, and the last one is cut to what is left. A 45-byte
@@ -587,7 +585,7 @@ namespace Apiary.Services
                         var ret = await dataChar.WriteAsync(chunk);
                         // Progress is reported every 100 chunks, which is about every 2000 bytes.
                         // For example, at fileIndex 2000 of 10000 the text is "20%".
-                        if (progress % 100 == 0)
+                        if (chunkCount % 100 == 0)
                         {
                             DependencyService.Get<IAppSettingsService>().CatchUpUIThread();
                             double perc = ((double)(fileIndex + 1) / (double)(fileBytes.Length));
@@ -602,7 +600,7 @@ namespace Apiary.Services
                             var line = (Math.Round(perc * 100, 0).ToString()) + "%    ";
                             _progress.Invoke(_norvoLor, line);
                         }
-                        progress++;
+                        chunkCount++;
                         if (Device.OS == TargetPlatform.iOS)
                         {
                             // There is a 5 ms pause after every write, so about 200 chunks are
