@@ -132,10 +132,9 @@ namespace Apiary.Storage
         {
             BIODataService bioDataService = new BIODataService();
 
-            BIOUploadStorageService BioJsonDB = new BIOUploadStorageService();
             // The queue is read once here, so logs added while the upload is running are not sent,
             // and are kept by the delete below.
-            IEnumerable<BIOUploadStorageModel> pendingLogs = BioJsonDB.GetAllLogs();
+            IEnumerable<BIOUploadStorageModel> pendingLogs = GetAllLogs();
 
             //Set a return value that can be used if any of the uploads fail
             bool allSentOK = true;

@@ -24,7 +24,6 @@ namespace Apiary.Storage
                 return false;
             
             var conn = new SQLiteConnection(StorageHelper.GetDbPath(), true);
-            var values = conn.Table<NorvoLorDeviceStorageModel>();
 
             try
             {

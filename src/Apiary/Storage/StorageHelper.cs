@@ -18,21 +18,21 @@ namespace Apiary.Storage
 		public static string GetDbPath()
 		{
 
-			string docFolder = "";
+			string dbPath = "";
 
 			// On iOS the file goes in the Library folder next to the Personal folder.
 			if (Device.RuntimePlatform == Device.iOS)
 			{
-				docFolder = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "..", "Library"), DBFileName);
+				dbPath = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "..", "Library"), DBFileName);
 			}
 
 			if (Device.RuntimePlatform == Device.Android)
 			{
 				// Just use whatever directory SpecialFolder.Personal returns
-				docFolder = Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), DBFileName);
+				dbPath = Path.Combine(Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), DBFileName);
 			}
 			// On any platform other than iOS or Android the path stays empty.
-			return docFolder;
+			return dbPath;
 		}
 	}
 }

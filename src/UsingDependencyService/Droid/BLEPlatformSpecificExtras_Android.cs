@@ -117,8 +117,7 @@ namespace UsingDependencyService.Droid
 				var gattSpecifics = typeof(Device).GetField("_gatt", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(androidDevice);
 				if (gattSpecifics != null)
 				{
-					var BTGatt = (BluetoothGatt)gattSpecifics;
-					return BTGatt;
+					return (BluetoothGatt)gattSpecifics;
 				}
 			}
 			catch (Exception ex)
