@@ -115,7 +115,10 @@ namespace Apiary.Tests
             return Ui(() => DependencyService.Get<T>());
         }
 
-        /// <summary>One round of advertisements heard through the app's Bluetooth adapter.</summary>
+        /// <summary>
+        /// One round of advertisements heard through the app's Bluetooth adapter, each device once (the device list's
+        /// own scan may be heard at the same time).
+        /// </summary>
         public static async Task<List<IDevice>> Scan()
         {
             var heard = new List<IDevice>();
@@ -123,7 +126,10 @@ namespace Apiary.Tests
             {
                 lock (heard)
                 {
-                    heard.Add(e.Device);
+                    if (!heard.Any(d => d.Id == e.Device.Id))
+                    {
+                        heard.Add(e.Device);
+                    }
                 }
             };
             IAdapter adapter = CrossBluetoothLE.Current.Adapter;
